@@ -1,0 +1,27 @@
+-- Definition data store: field definitions and the registry of choice tables.
+CREATE TABLE tblDtsFieldValueTables (
+  tSourceTableName VARCHAR(255) NOT NULL, nDSType INT NOT NULL, nID INT, tName VARCHAR(255), tCaption VARCHAR(255),
+  fChoiceOrder TINYINT(1) DEFAULT 0, fEditable TINYINT(1) DEFAULT 0, fFilterContext TINYINT(1) DEFAULT 0,
+  nFilterProject INT DEFAULT 0, nType INT DEFAULT 0, nLayout INT DEFAULT 0);
+
+CREATE TABLE tblDtsFields (
+  nID INT PRIMARY KEY, tTableName VARCHAR(255), nTableDSType INT, tName VARCHAR(255), nDataViewID INT, nDataType INT,
+  nDataSize INT, tCaption VARCHAR(255), fChoiceOrder TINYINT(1) DEFAULT 0, fRequired TINYINT(1) DEFAULT 0,
+  tFieldValuesTable VARCHAR(255), nValueTableDSType INT, fEnabled TINYINT(1) DEFAULT 1, fKeepHistory TINYINT(1) DEFAULT 0,
+  fCanQueryBy TINYINT(1) DEFAULT 0, fEditable TINYINT(1) DEFAULT 1, fVisible TINYINT(1) DEFAULT 1, nRelatedField INT,
+  tLabelCaption VARCHAR(255), tAliasSourceTable VARCHAR(255), tBoundControlName VARCHAR(255), nDestinationTabID INT,
+  tWhere VARCHAR(1000), fIncludeInDefaultReports TINYINT(1) DEFAULT 0, nRelationshipType INT, nContainerType INT,
+  nControlType INT, tValueTableIDFld VARCHAR(255), tValueTableNameFld VARCHAR(255), tOrigCaption VARCHAR(255));
+
+-- A choice table with its aliases.
+CREATE TABLE tblLocation (nID INT PRIMARY KEY, nChoiceID INT, tName VARCHAR(255));
+CREATE TABLE tblLocation_Alias (nCompositeID INT, nId INT, tName VARCHAR(255));
+
+INSERT INTO tblLocation VALUES (1, 1, 'Head Office'), (2, 2, 'Warehouse');
+INSERT INTO tblLocation_Alias VALUES (1, 1, 'HQ'), (2, 1, 'Main Office'), (3, 2, 'Depot');
+INSERT INTO tblDtsFieldValueTables (tSourceTableName, nDSType, nID, tName, tCaption, fChoiceOrder, nType)
+  VALUES ('tblLocation', 64, 1, 'Location', 'Location', 1, 1);
+INSERT INTO tblDtsFields (nID, tTableName, nTableDSType, tName, nDataViewID, nDataType, nDataSize, tCaption,
+  tFieldValuesTable, nValueTableDSType, nRelationshipType, tOrigCaption)
+  VALUES (101, 'tblDts', 1, 'Location', 1, 7, 3, 'Location', 'tblLocation', 64, 0, ''),
+         (102, 'tblDts', 1, 'Serial Number', 1, 1, 50, 'Serial No.', NULL, 0, 0, 'SerialNumber');
