@@ -25,3 +25,11 @@ INSERT INTO tblDtsFields (nID, tTableName, nTableDSType, tName, nDataViewID, nDa
   tFieldValuesTable, nValueTableDSType, nRelationshipType, tOrigCaption)
   VALUES (101, 'tblDts', 1, 'Location', 1, 7, 3, 'Location', 'tblLocation', 64, 0, ''),
          (102, 'tblDts', 1, 'Serial Number', 1, 1, 50, 'Serial No.', NULL, 0, 0, 'SerialNumber');
+
+-- Settings, projects and the data stores of each project.
+CREATE TABLE tblSettings (tName VARCHAR(255) PRIMARY KEY, tValue VARCHAR(1000));
+CREATE TABLE tblProjects (nID INT PRIMARY KEY, tName VARCHAR(255), nTemplateID INT, tTable VARCHAR(255), nTableDSType INT);
+CREATE TABLE tblProjectDataStores (nProjectID INT, nDSType INT, tDatabase VARCHAR(255));
+
+INSERT INTO tblProjects VALUES (8, 'Users', 8, 'tblUser', 4), (15, 'Assets', 15, 'tblDts', 2);
+INSERT INTO tblProjectDataStores VALUES (8, 1, 'census_users'), (15, 1, 'census_assets'), (15, 2, 'census_assets'), (15, 8, 'census_actions');

@@ -13,3 +13,17 @@ static class TestDb
 
     public static string NewName(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
 }
+
+static class TestSession
+{
+    public static readonly string LogonInfoFile = System.IO.Path.GetFullPath(System.IO.Path.Combine(
+        System.AppDomain.CurrentDomain.BaseDirectory, "../../../../db/logoninfo.txt"));
+
+    public static MqCenCore.MqCensusSessionCore Open(string user = null)
+    {
+        var logon = new MqCenCore.VNLogonInfoFile(LogonInfoFile);
+        var session = new MqCenCore.MqCensusSessionCore();
+        Xunit.Assert.True(session.OpenTrustedSession(user ?? logon.User, logon.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"));
+        return session;
+    }
+}

@@ -30,6 +30,16 @@ namespace MqUtilsNET
         }
 
         /// <summary>
+        /// The next free value of the field (its maximum plus one), among the rows that match the where clause if one is given.
+        /// </summary>
+        public static int GetNewID(ADODB.Connection connection, string table, string field, string where = "")
+        {
+            string sql = "SELECT MAX([" + field + "]) FROM [" + table + "]" + (string.IsNullOrEmpty(where) ? "" : " WHERE " + where);
+            var rs = connection.Execute(sql, out object recordsAffected);
+            return IfNullL(rs.Fields[0].Value) + 1;
+        }
+
+        /// <summary>
         /// Whether the text holds only letters and digits; if not, the first other character.
         /// </summary>
         public static bool IsAlphaNum(this string text, out char charFound)

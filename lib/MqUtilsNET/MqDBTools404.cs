@@ -49,6 +49,12 @@ namespace MqDBTools404
             }
             return _connection;
         }
+
+        public void Close()
+        {
+            _connection?.Close();
+            _connection = null;
+        }
     }
 
     public class CMqDataStoreCollection : Dictionary<int, CMqDataStore>
