@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Xml.Linq;
 using CyneZo;
 using MqDBTools404;
 
@@ -41,21 +42,17 @@ namespace MqCenCore
 
         /// <summary>
         /// Opens the session for the named user, who must exist in the users data store.
-        /// The census session file holds the connection on its first line, then one DataStoreType=database line a data store.
+        /// The census session file (XML) names the connection and each data store's database.
         /// </summary>
         public bool OpenTrustedSession(string userName, string cenSessionFile, string sessionKey)
         {
             CloseSession();
-            var lines = File.ReadAllLines(cenSessionFile);
-            _connectionString = lines[0];
-            for (int i = 1; i < lines.Length; i++)
+            var file = XElement.Load(cenSessionFile);
+            _connectionString = (string)file.Attribute("Connection");
+            foreach (var store in file.Elements("DataStore"))
             {
-                var pair = lines[i].Split('=');
-                if (pair.Length == 2)
-                {
-                    var type = (VNDataStore.DataStoreType)Enum.Parse(typeof(VNDataStore.DataStoreType), pair[0].Trim());
-                    _dataStores[type] = NewDataStore(pair[1].Trim());
-                }
+                var type = (VNDataStore.DataStoreType)Enum.Parse(typeof(VNDataStore.DataStoreType), (string)store.Attribute("Type"));
+                _dataStores[type] = NewDataStore((string)store.Attribute("Database"));
             }
             var users = new DBTable(DataStore(VNDataStore.DataStoreType.Users), "tblUser");
             if (!users.RecordExists(UserAccount.DtsFields.UserName.Name, userName))
