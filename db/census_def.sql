@@ -33,3 +33,10 @@ CREATE TABLE tblProjectDataStores (nProjectID INT, nDSType INT, tDatabase VARCHA
 
 INSERT INTO tblProjects VALUES (8, 'Users', 8, 'tblUser', 4), (15, 'Assets', 15, 'tblDts', 2);
 INSERT INTO tblProjectDataStores VALUES (8, 1, 'census_users'), (15, 1, 'census_assets'), (15, 2, 'census_assets'), (15, 8, 'census_actions');
+INSERT INTO tblProjects VALUES (30, 'Help Desk', 0, 'tblDts', 1), (31, 'Change Management', 0, 'tblChange', 1);
+INSERT INTO tblProjectDataStores VALUES (30, 1, 'census_helpdesk'), (31, 1, 'census_helpdesk');
+-- The action engine's settings (WebSessionPath, the census session file's folder, is set by start.sh).
+INSERT INTO tblSettings VALUES ('HDProjectName', 'Help Desk'), ('CMProjectName', 'Change Management'), ('WebToolsUser', 'admin'),
+  ('SMTPServer', '127.0.0.1'), ('SMTPPort', '2525'), ('EmailFrom', 'census@example.org'),
+  ('ADServerPath', 'LDAP://127.0.0.1:3890/dc=census,dc=test'), ('ADUser', 'cn=admin,dc=census,dc=test'), ('ADPassword', 'census'),
+  ('HGHRITSetDeprovisionedPhysAssetDelete', 'Y');

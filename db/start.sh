@@ -18,4 +18,5 @@ for f in *.sql; do
     CREATE USER IF NOT EXISTS census@localhost; GRANT ALL ON $db.* TO census@localhost;"
   mariadb --socket="$DIR/mysqld.sock" -uroot --init-command="SET sql_mode='MSSQL'" "$db" < "$f"
 done
+mariadb --socket="$DIR/mysqld.sock" -uroot census_def -e "INSERT INTO tblSettings VALUES ('WebSessionPath', '$PWD')"
 echo "MariaDB on 127.0.0.1:$PORT, databases: $(ls *.sql | sed 's/\.sql//' | tr '\n' ' ')"

@@ -2,6 +2,8 @@ using System;
 using CyneZo;
 using MqDBTools404;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>The databases that db/start.sh loads, on the port that CENSUS_DB_PORT names.</summary>
 static class TestDb
 {
@@ -25,5 +27,21 @@ static class TestSession
         var session = new MqCenCore.MqCensusSessionCore();
         Xunit.Assert.True(session.OpenTrustedSession(user ?? logon.User, logon.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"));
         return session;
+    }
+}
+
+static class TestData
+{
+    /// <summary>Loads the schema and seed anew (db/start.sh).</summary>
+    public static void Reload()
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("bash", System.IO.Path.GetFullPath(System.IO.Path.Combine(
+            System.AppDomain.CurrentDomain.BaseDirectory, "../../../../db/start.sh"))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        using (var process = System.Diagnostics.Process.Start(start))
+        {
+            process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            Xunit.Assert.Equal(0, process.ExitCode);
+        }
     }
 }

@@ -31,6 +31,19 @@ namespace MqCenCore
 
         public MqCensusSessionCore Session { get; }
         public int ID { get; }
+
+        /// <summary>
+        /// Marks the person's account terminated in the users project.
+        /// </summary>
+        public bool Terminate()
+        {
+            VNProject users = Session.Projects.GetUsersProject();
+            var values = new FieldValueCollection(users);
+            values.Add(DtsFields.EmploymentStatus, EMPLOYMENT_STATUS_TERMINATED);
+            return users.Records.Update(new[] { ID }, values);
+        }
+
+        private const int EMPLOYMENT_STATUS_TERMINATED = 3;
     }
 
     /// <summary>

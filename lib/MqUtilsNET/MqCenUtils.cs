@@ -29,6 +29,11 @@ namespace MqUtilsNET
             return text.Equals("true", StringComparison.OrdinalIgnoreCase) || text.Equals("yes", StringComparison.OrdinalIgnoreCase) || IfNullL(text) != 0;
         }
 
+        public static DateTime MergeDateAndTime(DateTime date, DateTime time)
+        {
+            return date.Date + time.TimeOfDay;
+        }
+
         /// <summary>
         /// The next free value of the field (its maximum plus one), among the rows that match the where clause if one is given.
         /// </summary>

@@ -8,6 +8,12 @@ namespace MqDBTools404
         cenDSTypeUnknown = 0
     }
 
+    public enum cenDSProviderType
+    {
+        cenDSProviderSQLServer = 1,
+        cenDSProviderAccess = 2
+    }
+
     public enum cenDSConnectionReturnEnum
     {
         cenDSConnectionOK = 0,
@@ -29,6 +35,7 @@ namespace MqDBTools404
 
         public string DatabaseName { get; }
         public string ConnectionString { get; }
+        public cenDSProviderType ProviderType => cenDSProviderType.cenDSProviderSQLServer;
 
         public ADODB.Connection GetConnection(ref cenDSConnectionReturnEnum returnCode)
         {

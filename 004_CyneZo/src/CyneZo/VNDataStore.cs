@@ -31,6 +31,7 @@ namespace CyneZo
         public CMqDataStore MQDataStore { get; }
         public string DatabaseName => MQDataStore.DatabaseName;
         public string DatabaseFullName => MQDataStore.DatabaseName;
+        public cenDSProviderType ProviderType => MQDataStore.ProviderType;
 
         private ADODB.Recordset Execute(string sql)
         {

@@ -35,7 +35,7 @@ namespace MqHRITActionExec
         public enum ResourceType { ASSET = 1, PERSON = 2 }
         public enum ResourceSubType { PHYSICAL = 1, VIRTUAL = 2 }
         public enum Boolean { FALSE = 0, TRUE = -1 }
-        public enum DateFields { Date = 1, DateTime = 2, Time = 3 }
+        public enum DateFields { DateTime = MqSQL10.CMqSQLWhereHelperClass.FIELD_TYPE_DATE_TIME, Time = MqSQL10.CMqSQLWhereHelperClass.FIELD_TYPE_TIME }
         public enum WebJobDataSource { SINGLE_ROW_FOR_EMPLOYEE = 1, MULTIPLE_ROWS_FOR_EMPLOYEE = 2 }
     }
 }

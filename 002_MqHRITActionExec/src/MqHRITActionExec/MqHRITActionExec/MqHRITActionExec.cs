@@ -439,7 +439,7 @@ namespace MqHRITActionExec
                 {
                     if (action.ExecStatus == VNAction.ExecutionStatus.ActionInProgress)
                     {
-                        switch (action.ActionType)
+                        switch (action.ActionTypeID)
                         {
                             case (int)VNAction.ActionType.Manual:	//  Manual
                                 {
@@ -533,9 +533,9 @@ namespace MqHRITActionExec
             try
             {
                 bool actionStarted = false;
-                MqEventLog.LogInformation("In StartAction for action #" + actTemp.ID + " (Type " + actTemp.ActionType + ")", MqEventLog.EventLogLevel.Debug);
+                MqEventLog.LogInformation("In StartAction for action #" + actTemp.ID + " (Type " + actTemp.ActionTypeID + ")", MqEventLog.EventLogLevel.Debug);
 
-                switch (actTemp.ActionType)
+                switch (actTemp.ActionTypeID)
                 {
                         // Help Desk ticket type
                     case (int)VNAction.ActionType.HD:
