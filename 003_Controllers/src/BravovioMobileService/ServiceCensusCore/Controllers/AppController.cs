@@ -1,15 +1,7 @@
 using MqCenCore;
-using MqCenCore.DBEntities;
-using MqCenCore.VNProject;
-using MqCenCore.VNProject.ImportEntities;
-using ServiceCensusCore.RequestEntities;
-using ServiceCensusCore.RequestResponseEntities;
 using ServiceCensusCore.ResponseEntities;
 using System;
 using System.Net.Http;
-using VNAccessDB;
-using Xml;
-using Utilities.Session;
 using System.Net.NetworkInformation;
 using MqUtilsNET;
 using System.Web.Mvc;

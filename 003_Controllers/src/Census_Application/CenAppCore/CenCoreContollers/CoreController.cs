@@ -248,7 +248,7 @@ namespace ServiceCensusCore.Controllers
                 }
                 if (fvc != null)
                 {
-                    var recJson = fvc.ToJSON(CyneZo.DtsFieldDef.JSONPropertyMapping.ByID);
+                    var recJson = fvc.ToJSON(CyneZo.DtsFieldDef.JSONPropertyMapping.ID);
                     JsonRetValue = Json(recJson, JsonRequestBehavior.AllowGet);
                 }
             }

@@ -1,0 +1,34 @@
+using System.Security.Principal;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using MqCenCore;
+
+namespace ServiceCensusCore
+{
+    /// <summary>
+    /// The web app's start: routes, and the settings read into GlobalVariables.
+    /// </summary>
+    public class MvcApplication : HttpApplication
+    {
+        protected void Application_Start()
+        {
+            RouteTable.Routes.MapMvcAttributeRoutes();
+            RouteTable.Routes.MapRoute("Default", "{controller}/{action}/{id}", new { controller = "App", action = "Index", id = UrlParameter.Optional });
+            var lif = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+            var ses = new MqCensusSessionCore();
+            if (ses.OpenTrustedSession(lif.User, lif.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+            {
+                GlobalVariables.Load(ses);
+            }
+            ses.CloseSession();
+        }
+
+        /// <summary>The user of the session's Census session is the signed-in user.</summary>
+        protected void Application_PostAcquireRequestState()
+        {
+            var ses = CenSessionFactory.Current(Context.Session == null ? null : new HttpSessionStateWrapper(Context.Session));
+            if (ses != null) Context.User = new GenericPrincipal(new GenericIdentity(ses.UserName), new string[0]);
+        }
+    }
+}
