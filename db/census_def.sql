@@ -33,3 +33,21 @@ CREATE TABLE tblProjectDataStores (nProjectID INT, nDSType INT, tDatabase VARCHA
 
 INSERT INTO tblProjects VALUES (8, 'Users', 8, 'tblUser', 4), (15, 'Assets', 15, 'tblDts', 2);
 INSERT INTO tblProjectDataStores VALUES (8, 1, 'census_users'), (15, 1, 'census_assets'), (15, 2, 'census_assets'), (15, 8, 'census_actions');
+
+-- ===== Web app (003): settings, the Help Desk project, web views and their attributes, view sessions, display pictures =====
+INSERT IGNORE INTO tblSettings VALUES ('GoogleClientID', 'census-web.apps.example.org'), ('MSAzureAuthEnabled', '1'), ('DefaultLang', 'de-DE_EDU');
+INSERT INTO tblProjects VALUES (30, 'Help Desk', 1, 'tblDts', 1);
+INSERT INTO tblProjectDataStores VALUES (30, 1, 'census_helpdesk');
+
+CREATE TABLE tblWebViews (nID INT PRIMARY KEY, tName VARCHAR(255), tURL VARCHAR(255));
+CREATE TABLE tblWebViewAttributes (nViewID INT, tName VARCHAR(255), tValue VARCHAR(2000));
+CREATE TABLE tblViewSessions (nID INT PRIMARY KEY, tToken VARCHAR(255), tUser VARCHAR(255), tProject VARCHAR(255), nViewID INT);
+CREATE TABLE tblDisplayPics (nProjectID INT, nViewID INT, nRecordID INT, tPath VARCHAR(255));
+
+INSERT INTO tblWebViews VALUES (1, 'Resources', '/connect/views/resources.asp'), (2, 'Tickets', '/connect/views/tickets.asp');
+INSERT INTO tblWebViewAttributes VALUES
+  (1, 'SrvFldSQL', 'SELECT [tName], [Serial_Number], [Asset_Tag] FROM [tblDts] WHERE [nID] = %1'),
+  (1, 'SrvFldList', '<res><name>[tName]</name><sn>[Serial_Number]</sn><tag>[Asset_Tag]</tag></res>');
+-- The token of state "abc" (its SHA-1).
+INSERT INTO tblViewSessions VALUES (1, 'a9993e364706816aba3e25717850c26c9cd0d89d', 'jsmith', 'Help Desk', 1);
+INSERT INTO tblDisplayPics VALUES (30, 0, 20, 'Content/census.png'), (30, 1, 21, 'https://pics.example.org/phone.png');

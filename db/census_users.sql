@@ -10,3 +10,18 @@ INSERT INTO tblUser (nID, UserName, Full_Name, First_Name, Last_Name, Email_1, E
   (1, 'admin', 'Census Administrator', 'Census', 'Administrator', 'admin@example.org', 'E001', 1),
   (2, 'jsmith', 'John Smith', 'John', 'Smith', 'jsmith@example.org', 'E002', 1),
   (3, 'mjones', 'Mary Jones', 'Mary', 'Jones', 'mjones@example.org', 'E003', 1);
+
+-- ===== Web app (003): the users project's field definitions =====
+CREATE TABLE tblDtsFields (
+  nID INT PRIMARY KEY, tTableName VARCHAR(255), nTableDSType INT, tName VARCHAR(255), nDataViewID INT, nDataType INT,
+  nDataSize INT, tCaption VARCHAR(255), fChoiceOrder TINYINT(1) DEFAULT 0, fRequired TINYINT(1) DEFAULT 0,
+  tFieldValuesTable VARCHAR(255), nValueTableDSType INT, fEnabled TINYINT(1) DEFAULT 1, fKeepHistory TINYINT(1) DEFAULT 0,
+  fCanQueryBy TINYINT(1) DEFAULT 0, fEditable TINYINT(1) DEFAULT 1, fVisible TINYINT(1) DEFAULT 1, nRelatedField INT,
+  tLabelCaption VARCHAR(255), tAliasSourceTable VARCHAR(255), tBoundControlName VARCHAR(255), nDestinationTabID INT,
+  tWhere VARCHAR(1000), fIncludeInDefaultReports TINYINT(1) DEFAULT 0, nRelationshipType INT, nContainerType INT,
+  nControlType INT, tValueTableIDFld VARCHAR(255), tValueTableNameFld VARCHAR(255), tOrigCaption VARCHAR(255));
+INSERT INTO tblDtsFields (nID, tTableName, nTableDSType, tName, tCaption, nDataType, nRelationshipType, tOrigCaption) VALUES
+  (1, 'tblUser', 4, 'nID', 'ID', 2, 0, ''), (2, 'tblUser', 4, 'UserName', 'User Name', 1, 0, ''), (3, 'tblUser', 4, 'Full_Name', 'Full Name', 1, 0, ''),
+  (4, 'tblUser', 4, 'First_Name', 'First Name', 1, 0, ''), (5, 'tblUser', 4, 'Last_Name', 'Last Name', 1, 0, ''), (6, 'tblUser', 4, 'Email_1', 'Email', 1, 0, ''),
+  (7, 'tblUser', 4, 'Employee_ID', 'Employee ID', 1, 0, ''), (8, 'tblUser', 4, 'Lunch_ID', 'Lunch ID', 1, 0, ''), (9, 'tblUser', 4, 'Grade_Level', 'Grade Level', 1, 0, ''),
+  (10, 'tblUser', 4, 'Home_Room', 'Home Room', 1, 0, ''), (11, 'tblUser', 4, 'Location', 'Location', 7, 0, '');
