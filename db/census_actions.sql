@@ -24,6 +24,6 @@ INSERT INTO tblDts (nID, tName, Event_Type, Employee_ID, Action_Type, Prev_Actio
   (20, 'Wipe disk', 2, 0, 3, 0, NULL, NULL, NULL, 'echo wipe disk', NULL, NULL, NULL, NULL, NULL, NULL, 2);
 -- Executions under way: 1 and 2 of execution 1, approval 9 answered, 10 waits for it, 11 may not start before 2099.
 INSERT INTO tblActionExec VALUES
-  (1, 1, 0, 2, 1, 0, '2026-01-05', NULL), (1, 2, 0, 2, 2, 1, '2026-01-05', NULL),
+  (1, 1, 0, 2, 1, 0, '2026-01-05', NULL), (1, 2, 0, 2, 2, 25, '2026-01-05', NULL),
   (2, 9, 0, 2, 1, 0, '2026-01-05', NULL), (2, 10, 0, 1, 2, 0, NULL, NULL), (2, 11, 0, 1, 3, 0, NULL, NULL),
   (3, 12, 0, 3, 1, 0, '2026-01-05', '2026-01-06');
