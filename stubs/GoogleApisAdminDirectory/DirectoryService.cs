@@ -1,0 +1,111 @@
+// Stands in for Google.Apis.Admin.Directory.directory_v1 (Google's Admin SDK Directory API client, which is not served):
+// the Chrome OS devices' members that GSuiteAPI calls, sent over HTTP to the directory at the initializer's BaseUri.
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text;
+using Google.Apis.Admin.Directory.directory_v1.Data;
+using Google.Apis.Services;
+using Newtonsoft.Json;
+
+namespace Google.Apis.Admin.Directory.directory_v1
+{
+    public class DirectoryService : BaseClientService
+    {
+        public DirectoryService(Initializer initializer) : base(initializer)
+        {
+            Chromeosdevices = new ChromeosdevicesResource(this);
+        }
+
+        public override string Name => "admin";
+        public override string BaseUri => BaseUriOverride ?? "https://admin.googleapis.com/";
+        public override string BasePath => "";
+        public override IList<string> Features => new string[0];
+        public virtual ChromeosdevicesResource Chromeosdevices { get; }
+    }
+
+    public class ChromeosdevicesResource
+    {
+        private readonly DirectoryService _service;
+
+        public ChromeosdevicesResource(DirectoryService service)
+        {
+            _service = service;
+        }
+
+        private string Path(string customerId) => "admin/directory/v1/customer/" + customerId + "/devices/chromeos";
+
+        public DirectoryRequest<ChromeOsDevices> List(string customerId) => new DirectoryRequest<ChromeOsDevices>(_service, HttpMethod.Get, Path(customerId));
+
+        public DirectoryRequest<string> MoveDevicesToOu(ChromeOsMoveDevicesToOu body, string customerId, string orgUnitPath) =>
+            new DirectoryRequest<string>(_service, HttpMethod.Post, Path(customerId) + "/moveDevicesToOu?orgUnitPath=" + System.Uri.EscapeDataString(orgUnitPath), body);
+
+        public DirectoryRequest<string> Action(ChromeOsDeviceAction body, string customerId, string resourceId) =>
+            new DirectoryRequest<string>(_service, HttpMethod.Post, Path(customerId) + "/" + resourceId + "/action", body);
+    }
+
+    /// <summary>A request to the directory; Execute sends it with the service's authorized client and reads the answer.</summary>
+    public class DirectoryRequest<TResponse>
+    {
+        private readonly DirectoryService _service;
+        private readonly HttpMethod _method;
+        private readonly string _path;
+        private readonly object _body;
+
+        public DirectoryRequest(DirectoryService service, HttpMethod method, string path, object body = null)
+        {
+            _service = service;
+            _method = method;
+            _path = path;
+            _body = body;
+        }
+
+        public TResponse Execute()
+        {
+            var request = new HttpRequestMessage(_method, _service.BaseUri + _path);
+            if (_body != null) request.Content = new StringContent(_service.SerializeObject(_body), Encoding.UTF8, "application/json");
+            var response = _service.HttpClient.SendAsync(request).Result;
+            if (!response.IsSuccessStatusCode) throw new GoogleApiException(_service.Name, (int)response.StatusCode + " " + _path);
+            return _service.DeserializeResponse<TResponse>(response).Result;
+        }
+    }
+}
+
+namespace Google.Apis.Admin.Directory.directory_v1.Data
+{
+    public class ChromeOsDevices
+    {
+        [JsonProperty("chromeosdevices")]
+        public IList<ChromeOsDevice> Chromeosdevices { get; set; }
+    }
+
+    public class ChromeOsDevice
+    {
+        [JsonProperty("deviceId")]
+        public string DeviceId { get; set; }
+        [JsonProperty("serialNumber")]
+        public string SerialNumber { get; set; }
+        [JsonProperty("model")]
+        public string Model { get; set; }
+        [JsonProperty("orgUnitPath")]
+        public string OrgUnitPath { get; set; }
+        [JsonProperty("status")]
+        public string Status { get; set; }
+    }
+
+    public class ChromeOsMoveDevicesToOu
+    {
+        [JsonProperty("deviceIds")]
+        public IList<string> DeviceIds { get; set; }
+    }
+
+    public class ChromeOsDeviceAction
+    {
+        [JsonProperty("action")]
+        public string Action { get; set; }
+    }
+
+    /// <summary>A user's mobile device.</summary>
+    public class MobileDevice
+    {
+    }
+}
