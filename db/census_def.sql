@@ -58,3 +58,11 @@ INSERT INTO tblWebViewAttributes VALUES
 -- The token of state "abc" (its SHA-1).
 INSERT INTO tblViewSessions VALUES (1, 'a9993e364706816aba3e25717850c26c9cd0d89d', 'jsmith', 'Help Desk', 1);
 INSERT INTO tblDisplayPics VALUES (30, 0, 20, 'Content/census.png'), (30, 1, 21, 'https://pics.example.org/phone.png');
+
+-- ===== Sign-in (003 AuthCallback, GSuite, MSAuth): the sign-in and directory server (servers/signin.py), external logons, the MDM project =====
+INSERT INTO tblSettings VALUES ('GoogleClientSecret', 'census-secret'), ('GoogleAuthURL', 'http://127.0.0.1:8930/o/oauth2/auth'),
+  ('GoogleTokenURL', 'http://127.0.0.1:8930/token'), ('GoogleDirectoryURL', 'http://127.0.0.1:8930/'),
+  ('MSAuthority', 'http://127.0.0.1:8930/ms/'), ('AzureAuthEnabled', '1');
+CREATE TABLE tblExternalLogons (tLogonID VARCHAR(64) PRIMARY KEY, tUserName VARCHAR(255), tClientAddress VARCHAR(64));
+INSERT INTO tblProjects VALUES (20, 'MDM', 20, 'tblMDMDevices', 64);
+CREATE TABLE tblMDMDevices (nID INT PRIMARY KEY, tName VARCHAR(255), Device_ID VARCHAR(255), Serial_Number VARCHAR(255), Org_Unit VARCHAR(255), Status VARCHAR(50));
