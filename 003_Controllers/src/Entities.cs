@@ -44,3 +44,16 @@ namespace ServiceCensusCore.ResponseEntities
         public string MSAzureAuthEnabled { get; set; }
     }
 }
+
+namespace ServiceCensusCore.RequestResponseEntities
+{
+    /// <summary>The outcome of a call from the UI, and where to send the browser; MVC writes it with ToString(), as JSON.</summary>
+    public class StandardResponse
+    {
+        public bool Result { get; set; }
+        public string Redirect { get; set; }
+        public string Message { get; set; }
+
+        public override string ToString() => Newtonsoft.Json.JsonConvert.SerializeObject(this);
+    }
+}

@@ -7,7 +7,7 @@ using MqCenCore;
 namespace ServiceCensusCore
 {
     /// <summary>
-    /// The web app's start: routes, and the settings read into GlobalVariables.
+    /// The web app's start: routes, the settings read into GlobalVariables, and the Microsoft sign-in server (MSAuthority setting).
     /// </summary>
     public class MvcApplication : HttpApplication
     {
@@ -20,6 +20,7 @@ namespace ServiceCensusCore
             if (ses.OpenTrustedSession(lif.User, lif.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
             {
                 GlobalVariables.Load(ses);
+                Microsoft.Owin.Host.SystemWeb.OwinHttpModule.Authority = GlobalVariables.Get("MSAuthority");
             }
             ses.CloseSession();
         }

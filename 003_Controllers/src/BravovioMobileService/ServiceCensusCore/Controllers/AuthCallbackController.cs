@@ -15,7 +15,6 @@ using MqUtilsNET;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
-using Utilities.Session;
 
 namespace ServiceCensusCore.Controllers
 {

@@ -1,12 +1,9 @@
 using MqCenCore;
-using MqCenCore.VNProject;
-using MqCenCore.VNProject.ImportEntities;
-using VNAccessDB;
+using static MqCenCore.VNProject;
 using MqCenCore.WebRequestEntity;
 using ServiceCensusCore.RequestResponseEntities;
 using System;
 using System.Collections.Generic;
-using System.Data.OleDb;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,7 +12,6 @@ using MqUtilsNET;
 using Google.Apis.Admin.Directory.directory_v1.Data;
 using GSuiteAPI;
 using System.Web.Mvc;
-using Xml;
 
 namespace ServiceCensusCore.Controllers
 {
