@@ -3,10 +3,11 @@
 set -e
 cd "$(dirname "$0")"
 need=""
-for p in mono-complete mariadb-server; do dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"; done
+for p in mono-complete mariadb-server dovecot-pop3d; do dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"; done
 if [ -n "$need" ]; then
   apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q $need
 fi
 bash db/start.sh
+bash pop3/start.sh
 dotnet build Census.slnx
 dotnet test tests --no-build
