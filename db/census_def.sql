@@ -33,3 +33,22 @@ CREATE TABLE tblProjectDataStores (nProjectID INT, nDSType INT, tDatabase VARCHA
 
 INSERT INTO tblProjects VALUES (8, 'Users', 8, 'tblUser', 4), (15, 'Assets', 15, 'tblDts', 2);
 INSERT INTO tblProjectDataStores VALUES (8, 1, 'census_users'), (15, 1, 'census_assets'), (15, 2, 'census_assets'), (15, 8, 'census_actions');
+
+-- Mail integration (MqMailCheck): the features of projects, the Help Desk project and its issues,
+-- its mail integrations (POP3 box, password by setting name, target fields) and the e-mails each has seen
+-- (nStatus 0 unprocessed, 1 processed, 2 failed).
+CREATE TABLE tblProjectFeatures (nProjectID INT, nFeature INT);
+CREATE TABLE tblIssues (nID INT PRIMARY KEY, Subject VARCHAR(255), Description VARCHAR(4000), Requester VARCHAR(255));
+CREATE TABLE tblMailIntegrations (nID INT PRIMARY KEY, nProjectID INT, tName VARCHAR(255), tEMailAddress VARCHAR(255),
+  tPopHost VARCHAR(255), nPopPort INT, tPopUser VARCHAR(255), tPasswordSetting VARCHAR(255), fEnabled TINYINT(1),
+  dTimeStamp DATETIME, nSubjectField INT, nBodyField INT, nSenderField INT);
+CREATE TABLE tblRecentlySeenEmails (nIntegrationID INT, tUID VARCHAR(255), dMessageDate DATETIME, dUTCDate DATETIME, nStatus INT);
+
+INSERT INTO tblProjects VALUES (1, 'Help Desk', 1, 'tblIssues', 1);
+INSERT INTO tblProjectFeatures VALUES (1, 1);
+INSERT INTO tblDtsFields (nID, tTableName, nTableDSType, tName, nDataViewID, nDataType, nDataSize, tCaption, nRelationshipType)
+  VALUES (201, 'tblIssues', 1, 'Subject', 1, 1, 255, 'Subject', 0), (202, 'tblIssues', 1, 'Description', 1, 1, 4000, 'Description', 0),
+         (203, 'tblIssues', 1, 'Requester', 1, 1, 255, 'Requester', 0);
+INSERT INTO tblSettings VALUES ('PopagentPopRooMinutes', '1'), ('HelpDeskMailPassword', 'secret');
+INSERT INTO tblMailIntegrations VALUES
+  (1, 1, 'Help Desk mail', 'helpdesk@example.org', '127.0.0.1', 11110, 'helpdesk', 'HelpDeskMailPassword', 1, '2025-01-01 00:00:00', 201, 202, 203);
