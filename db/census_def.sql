@@ -66,3 +66,22 @@ INSERT INTO tblSettings VALUES ('GoogleClientSecret', 'census-secret'), ('Google
 CREATE TABLE tblExternalLogons (tLogonID VARCHAR(64) PRIMARY KEY, tUserName VARCHAR(255), tClientAddress VARCHAR(64));
 INSERT INTO tblProjects VALUES (20, 'MDM', 20, 'tblMDMDevices', 64);
 CREATE TABLE tblMDMDevices (nID INT PRIMARY KEY, tName VARCHAR(255), Device_ID VARCHAR(255), Serial_Number VARCHAR(255), Org_Unit VARCHAR(255), Status VARCHAR(50));
+
+-- Mail integration (MqMailCheck): the features of projects, the Service Desk project and its issues,
+-- its mail integrations (POP3 box, password by setting name, target fields) and the e-mails each has seen
+-- (nStatus 0 unprocessed, 1 processed, 2 failed).
+CREATE TABLE tblProjectFeatures (nProjectID INT, nFeature INT);
+CREATE TABLE tblIssues (nID INT PRIMARY KEY, Subject VARCHAR(255), Description VARCHAR(4000), Requester VARCHAR(255));
+CREATE TABLE tblMailIntegrations (nID INT PRIMARY KEY, nProjectID INT, tName VARCHAR(255), tEMailAddress VARCHAR(255),
+  tPopHost VARCHAR(255), nPopPort INT, tPopUser VARCHAR(255), tPasswordSetting VARCHAR(255), fEnabled TINYINT(1),
+  dTimeStamp DATETIME, nSubjectField INT, nBodyField INT, nSenderField INT);
+CREATE TABLE tblRecentlySeenEmails (nIntegrationID INT, tUID VARCHAR(255), dMessageDate DATETIME, dUTCDate DATETIME, nStatus INT);
+
+INSERT INTO tblProjects VALUES (1, 'Service Desk', 0, 'tblIssues', 1);
+INSERT INTO tblProjectFeatures VALUES (1, 1);
+INSERT INTO tblDtsFields (nID, tTableName, nTableDSType, tName, nDataViewID, nDataType, nDataSize, tCaption, nRelationshipType)
+  VALUES (201, 'tblIssues', 1, 'Subject', 1, 1, 255, 'Subject', 0), (202, 'tblIssues', 1, 'Description', 1, 1, 4000, 'Description', 0),
+         (203, 'tblIssues', 1, 'Requester', 1, 1, 255, 'Requester', 0);
+INSERT INTO tblSettings VALUES ('PopagentPopRooMinutes', '1'), ('HelpDeskMailPassword', 'secret');
+INSERT INTO tblMailIntegrations VALUES
+  (1, 1, 'Service Desk mail', 'helpdesk@example.org', '127.0.0.1', 11110, 'helpdesk', 'HelpDeskMailPassword', 1, '2025-01-01 00:00:00', 201, 202, 203);
