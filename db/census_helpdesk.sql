@@ -1,13 +1,5 @@
 -- Help Desk project (IssueMgr) data store: its records (resources and tickets; a ticket is closed when Close_Date is set),
 -- field definitions, saved queries and layouts; and the change-management project's tickets.
-CREATE TABLE tblDtsFields (
-  nID INT PRIMARY KEY, tTableName VARCHAR(255), nTableDSType INT, tName VARCHAR(255), nDataViewID INT, nDataType INT,
-  nDataSize INT, tCaption VARCHAR(255), fChoiceOrder TINYINT(1) DEFAULT 0, fRequired TINYINT(1) DEFAULT 0,
-  tFieldValuesTable VARCHAR(255), nValueTableDSType INT, fEnabled TINYINT(1) DEFAULT 1, fKeepHistory TINYINT(1) DEFAULT 0,
-  fCanQueryBy TINYINT(1) DEFAULT 0, fEditable TINYINT(1) DEFAULT 1, fVisible TINYINT(1) DEFAULT 1, nRelatedField INT,
-  tLabelCaption VARCHAR(255), tAliasSourceTable VARCHAR(255), tBoundControlName VARCHAR(255), nDestinationTabID INT,
-  tWhere VARCHAR(1000), fIncludeInDefaultReports TINYINT(1) DEFAULT 0, nRelationshipType INT, nContainerType INT,
-  nControlType INT, tValueTableIDFld VARCHAR(255), tValueTableNameFld VARCHAR(255), tOrigCaption VARCHAR(255));
 CREATE TABLE tblDts (nID INT PRIMARY KEY, tName VARCHAR(255), Serial_Number VARCHAR(255), Asset_Tag VARCHAR(255), Location INT,
   LastAudit DATETIME, User_Confirmation DATETIME, Employee_ID INT, Close_Date DATETIME);
 CREATE TABLE tblChange (nID INT PRIMARY KEY, tName VARCHAR(255), Employee_ID INT, Close_Date DATETIME);

@@ -18,14 +18,6 @@ INSERT INTO tblUser_Employment VALUES
   (3, 201, 11, 22, 32, 1, NULL, NULL);
 
 -- ===== Web app (003): the users project's field definitions =====
-CREATE TABLE tblDtsFields (
-  nID INT PRIMARY KEY, tTableName VARCHAR(255), nTableDSType INT, tName VARCHAR(255), nDataViewID INT, nDataType INT,
-  nDataSize INT, tCaption VARCHAR(255), fChoiceOrder TINYINT(1) DEFAULT 0, fRequired TINYINT(1) DEFAULT 0,
-  tFieldValuesTable VARCHAR(255), nValueTableDSType INT, fEnabled TINYINT(1) DEFAULT 1, fKeepHistory TINYINT(1) DEFAULT 0,
-  fCanQueryBy TINYINT(1) DEFAULT 0, fEditable TINYINT(1) DEFAULT 1, fVisible TINYINT(1) DEFAULT 1, nRelatedField INT,
-  tLabelCaption VARCHAR(255), tAliasSourceTable VARCHAR(255), tBoundControlName VARCHAR(255), nDestinationTabID INT,
-  tWhere VARCHAR(1000), fIncludeInDefaultReports TINYINT(1) DEFAULT 0, nRelationshipType INT, nContainerType INT,
-  nControlType INT, tValueTableIDFld VARCHAR(255), tValueTableNameFld VARCHAR(255), tOrigCaption VARCHAR(255));
 INSERT INTO tblDtsFields (nID, tTableName, nTableDSType, tName, tCaption, nDataType, nRelationshipType, tOrigCaption) VALUES
   (1, 'tblUser', 4, 'nID', 'ID', 2, 0, ''), (2, 'tblUser', 4, 'UserName', 'User Name', 1, 0, ''), (3, 'tblUser', 4, 'Full_Name', 'Full Name', 1, 0, ''),
   (4, 'tblUser', 4, 'First_Name', 'First Name', 1, 0, ''), (5, 'tblUser', 4, 'Last_Name', 'Last Name', 1, 0, ''), (6, 'tblUser', 4, 'Email_1', 'Email', 1, 0, ''),

@@ -1,6 +1,6 @@
 #!/bin/bash
 # Starts MariaDB on 127.0.0.1 (port CENSUS_DB_PORT, default 3307) with its data in a temp folder,
-# and loads each db/<database>.sql into a new database of that name, for the user census@localhost.
+# and loads common/dts.sql and then each db/<database>.sql into a new database of that name, for the user census@localhost.
 set -e
 cd "$(dirname "$0")"
 DIR=${CENSUS_DB_DIR:-${TMPDIR:-/tmp}/census-mariadb}
@@ -16,7 +16,7 @@ for f in *.sql; do
   db=${f%.sql}
   mariadb --socket="$DIR/mysqld.sock" -uroot -e "DROP DATABASE IF EXISTS $db; CREATE DATABASE $db;
     CREATE USER IF NOT EXISTS census@localhost; GRANT ALL ON $db.* TO census@localhost;"
-  mariadb --socket="$DIR/mysqld.sock" -uroot --init-command="SET sql_mode='MSSQL'" "$db" < "$f"
+  cat common/dts.sql "$f" | mariadb --socket="$DIR/mysqld.sock" -uroot --init-command="SET sql_mode='MSSQL'" "$db"
 done
 mariadb --socket="$DIR/mysqld.sock" -uroot census_def -e "INSERT INTO tblSettings VALUES ('WebSessionPath', '$PWD')"
 echo "MariaDB on 127.0.0.1:$PORT, databases: $(ls *.sql | sed 's/\.sql//' | tr '\n' ' ')"
