@@ -93,6 +93,7 @@ public class CyneZoTests
         var table = _ds.GetTable(choices.SourceTableName);
         Assert.True(table.Exists());
         Assert.False(new DBTable(_ds, "tblMissing").Exists());
+        Assert.False(new DBTable(_ds, "tblDts").Exists());
         int columns = table.GetColumnCount();
 
         foreach (DataType type in System.Enum.GetValues(typeof(DataType)))

@@ -38,9 +38,10 @@ public class HRITTests
         Assert.Equal(new[] { 1 }, _actions.Execute_GetIDs("SELECT DISTINCT [nStatus] FROM [tblActionExec] WHERE [nID] = 4"));
 
         Set("ActionsExecutionMode", "2");
-        plugIn.AddActionsToBeExecuted(_assets.MQDataStore, _actions.MQDataStore, 4, actionEventType.deprovisioning, _session);
-        plugIn.AddActionsToBeExecuted(_assets.MQDataStore, _actions.MQDataStore, 3, actionEventType.provisioning, _session);
-        Assert.Empty(Queued("[nID] > 4"));
+        _actions.ExecuteNonQuery("DELETE FROM [tblActionExec] WHERE [nID] = 2");
+        plugIn.AddActionsToBeExecuted(_assets.MQDataStore, _actions.MQDataStore, 4, actionEventType.provisioning, _session);
+        Assert.Equal(new[] { 9, 10, 11 }, Queued("[nID] = 5"));
+        Assert.Equal(new[] { 2 }, _actions.Execute_GetIDs("SELECT DISTINCT [nStatus] FROM [tblActionExec] WHERE [nID] = 5"));
     }
 
     [Fact]

@@ -22,6 +22,7 @@ public class MailTests
     public MailTests()
     {
         Environment.SetEnvironmentVariable("CENSUS_LOGON_INFO_FILE", TestSession.LogonInfoFile);
+        CHILKATMAILLib2.ChilkatMailMan2.UnlockedForTests = true;
         foreach (var file in Directory.GetFiles(Box + "/new")) File.Delete(file);
         foreach (var file in Directory.GetFiles(Box + "/cur")) File.Delete(file);
         _db.ExecuteNonQuery("DELETE FROM tblMailIntegrations WHERE tPopUser = 'test'");
@@ -68,6 +69,20 @@ public class MailTests
         Assert.Equal("1", Seen(enabled));
         Assert.Equal("", Seen(disabled));
         Assert.False(Directory.Exists(temp));
+        Assert.True((DateTime)_db.ExecuteScalar("SELECT dTimeStamp FROM tblMailIntegrations WHERE nID = " + enabled) > DateTime.Now.AddMinutes(-10));
+    }
+
+    [Fact]
+    public void LockedMailComponentIntegratesAndMarksNothing()
+    {
+        CHILKATMAILLib2.ChilkatMailMan2.UnlockedForTests = false;
+        int id = AddIntegration(true);
+        string subject = TestDb.NewName("Locked ");
+        Drop(subject, "test@example.org", DateTime.UtcNow);
+
+        new IncomingMailMonitor().Start();
+        Assert.Equal(0, Records(subject));
+        Assert.Equal("", Seen(id));
     }
 
     [Fact]

@@ -123,7 +123,7 @@ public class WebTests : IClassFixture<WebHostFixture>
     {
         string list = "/ServiceCore/GetList?project=Help%20Desk&QueryID=";
         Assert.Equal(HttpStatusCode.Unauthorized, Send(list + "1").StatusCode);
-        Get("/ServiceCore/FindFirstUserInput?project=Users&MatchKey=admin");
+        Location(Location("http://127.0.0.1:8930/ms/authorize?redirect_uri=" + _web.Base + "signin-oidc&state=/&login_hint=mjones@example.org"));
         Assert.StartsWith("[{\"ID\":20,\"Name\":\"Laptop <Dell> & dock\",\"Serial Number\":\"SN-20\"},{\"ID\":21,", Get(list + "1"));
         Assert.StartsWith("[{\"2\":\"Laptop <Dell> & dock\",\"4\":\"AT-20\"},", Get(list + "2&LayoutID=1&FieldTemplate=2"));
         Assert.Equal("", Get(list + "9"));

@@ -1,4 +1,3 @@
-using System.Security.Principal;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -23,13 +22,6 @@ namespace ServiceCensusCore
                 Microsoft.Owin.Host.SystemWeb.OwinHttpModule.Authority = GlobalVariables.Get("MSAuthority");
             }
             ses.CloseSession();
-        }
-
-        /// <summary>The user of the session's Census session is the signed-in user.</summary>
-        protected void Application_PostAcquireRequestState()
-        {
-            var ses = CenSessionFactory.Current(Context.Session == null ? null : new HttpSessionStateWrapper(Context.Session));
-            if (ses != null) Context.User = new GenericPrincipal(new GenericIdentity(ses.UserName), new string[0]);
         }
     }
 }

@@ -36,8 +36,16 @@ namespace MqCenCore
 
         public string UserName { get; private set; }
         public string CenSessionFile { get; private set; }
-        public IMqCenApp CenSessionApp => this;
-        public ConfigurationItemManager Settings => new ConfigurationItemManager(this);
+        public IMqCenApp CenSessionApp
+        {
+            get => this;
+        }
+
+        public ConfigurationItemManager Settings
+        {
+            get => new ConfigurationItemManager(this);
+        }
+
         public VNProjectCollection Projects { get; private set; }
 
         /// <summary>
@@ -47,14 +55,14 @@ namespace MqCenCore
         public bool OpenTrustedSession(string userName, string cenSessionFile, string sessionKey)
         {
             CloseSession();
-            var file = XElement.Load(cenSessionFile);
+            XElement file = XElement.Load(cenSessionFile);
             _connectionString = (string)file.Attribute("Connection");
-            foreach (var store in file.Elements("DataStore"))
+            foreach (XElement store in file.Elements("DataStore"))
             {
-                var type = (VNDataStore.DataStoreType)Enum.Parse(typeof(VNDataStore.DataStoreType), (string)store.Attribute("Type"));
+                VNDataStore.DataStoreType type = (VNDataStore.DataStoreType)Enum.Parse(typeof(VNDataStore.DataStoreType), (string)store.Attribute("Type"));
                 _dataStores[type] = NewDataStore((string)store.Attribute("Database"));
             }
-            var users = new DBTable(DataStore(VNDataStore.DataStoreType.Users), "tblUser");
+            DBTable users = new DBTable(DataStore(VNDataStore.DataStoreType.Users), "tblUser");
             if (!users.RecordExists(UserAccount.DtsFields.UserName.Name, userName))
             {
                 CloseSession();
@@ -68,7 +76,17 @@ namespace MqCenCore
 
         public void CloseSession()
         {
-            foreach (var ds in _dataStores.Values) ds.MQDataStore.Close();
+            foreach (VNDataStore ds in _dataStores.Values)
+            {
+                ds.MQDataStore.Close();
+            }
+            if (Projects != null)
+            {
+                foreach (VNProject project in Projects)
+                {
+                    project.Close();
+                }
+            }
             _dataStores.Clear();
             Projects = null;
         }
@@ -83,9 +101,20 @@ namespace MqCenCore
             return _dataStores.TryGetValue(type, out VNDataStore ds) ? ds : null;
         }
 
-        public VNProject OpenProject(int projectID) => Projects.Get(projectID);
-        public VNProject OpenProject(string projectName) => Projects.Get(projectName);
-        public VNProject OpenProject(VNProject.ProjTemplate template) => Projects.Get(template);
+        public VNProject OpenProject(int projectID)
+        {
+            return Projects.Get(projectID);
+        }
+
+        public VNProject OpenProject(string projectName)
+        {
+            return Projects.Get(projectName);
+        }
+
+        public VNProject OpenProject(VNProject.ProjTemplate template)
+        {
+            return Projects.Get(template);
+        }
     }
 
     /// <summary>
@@ -95,15 +124,22 @@ namespace MqCenCore
     {
         public VNLogonInfoFile(string path)
         {
-            foreach (var line in File.ReadAllLines(path))
+            foreach (string line in File.ReadAllLines(path))
             {
                 int eq = line.IndexOf('=');
-                if (eq < 0) continue;
+                if (eq < 0)
+                {
+                    continue;
+                }
                 string value = line.Substring(eq + 1).Trim();
                 switch (line.Substring(0, eq).Trim())
                 {
-                    case "User": User = value; break;
-                    case "CenSessionFile": CenSessionFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), value); break;
+                    case "User":
+                        User = value;
+                        break;
+                    case "CenSessionFile":
+                        CenSessionFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), value);
+                        break;
                 }
             }
         }
@@ -128,9 +164,15 @@ namespace MqCenCore
         {
         }
 
-        public static MqException Wrap(Exception ex) => ex as MqException ?? new MqException(ex);
+        public static MqException Wrap(Exception ex)
+        {
+            return ex as MqException ?? new MqException(ex);
+        }
 
-        public override string ToString() => InnerException.ToString();
+        public override string ToString()
+        {
+            return InnerException.ToString();
+        }
     }
 
     public static class Constants

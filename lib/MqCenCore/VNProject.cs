@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 using CyneZo;
 using MqUtilsNET;
 
@@ -38,7 +37,7 @@ namespace MqCenCore
             TemplateID = (ProjTemplate)VNDataRow.GetL(row, "nTemplateID");
             Table = VNDataRow.Get(row, "tTable");
             TableDSType = (VNDataStore.DataStoreType)VNDataRow.GetL(row, "nTableDSType");
-            var stores = session.DataStore(VNDataStore.DataStoreType.Definition).ExecuteQuery("SELECT * FROM [tblProjectDataStores] WHERE [nProjectID] = " + ID);
+            DataSet stores = session.DataStore(VNDataStore.DataStoreType.Definition).ExecuteQuery("SELECT * FROM [tblProjectDataStores] WHERE [nProjectID] = " + ID);
             foreach (DataRow store in stores.Tables[0].Rows)
             {
                 _dataStores[(VNDataStore.DataStoreType)VNDataRow.GetL(store, "nDSType")] = session.NewDataStore(VNDataRow.Get(store, "tDatabase"));
@@ -53,8 +52,16 @@ namespace MqCenCore
         /// <summary>The main table of the project's records, and the data store that holds it.</summary>
         public string Table { get; }
         public VNDataStore.DataStoreType TableDSType { get; }
-        public MqCenX20.CMqProject MqProject => new MqCenX20.CMqProject(this);
-        public ProjectFields Fields => _fields ?? (_fields = new ProjectFields(DataStore(VNDataStore.DataStoreType.ProjectDb)));
+        public MqCenX20.CMqProject MqProject
+        {
+            get => new MqCenX20.CMqProject(this);
+        }
+
+        public ProjectFields Fields
+        {
+            get => _fields ?? (_fields = new ProjectFields(DataStore(VNDataStore.DataStoreType.ProjectDb)));
+        }
+
         public ProjectRecords Records { get; }
 
         public VNDataStore DataStore(VNDataStore.DataStoreType type)
@@ -72,18 +79,47 @@ namespace MqCenCore
 
         internal VNProjectCollection(MqCensusSessionCore session)
         {
-            var rows = session.DataStore(VNDataStore.DataStoreType.Definition).ExecuteQuery("SELECT * FROM [tblProjects] ORDER BY [nID]");
-            foreach (DataRow row in rows.Tables[0].Rows) _projects.Add(new VNProject(session, row));
+            DataSet rows = session.DataStore(VNDataStore.DataStoreType.Definition).ExecuteQuery("SELECT * FROM [tblProjects] ORDER BY [nID]");
+            foreach (DataRow row in rows.Tables[0].Rows)
+            {
+                _projects.Add(new VNProject(session, row));
+            }
         }
 
-        public VNProject Get(VNProject.ProjTemplate template) => _projects.FirstOrDefault(p => p.TemplateID == template);
-        public VNProject Get(int projectID) => _projects.FirstOrDefault(p => p.ID == projectID);
-        public VNProject Get(string projectName) => _projects.FirstOrDefault(p => string.Equals(p.Name, projectName, StringComparison.OrdinalIgnoreCase));
-        public bool Exists(int projectID) => Get(projectID) != null;
-        public VNProject GetUsersProject() => Get(VNProject.ProjTemplate.SchoolUser);
+        public VNProject Get(VNProject.ProjTemplate template)
+        {
+            return _projects.Find(p => p.TemplateID == template);
+        }
 
-        public IEnumerator<VNProject> GetEnumerator() => _projects.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public VNProject Get(int projectID)
+        {
+            return _projects.Find(p => p.ID == projectID);
+        }
+
+        public VNProject Get(string projectName)
+        {
+            return _projects.Find(p => string.Equals(p.Name, projectName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public bool Exists(int projectID)
+        {
+            return Get(projectID) != null;
+        }
+
+        public VNProject GetUsersProject()
+        {
+            return Get(VNProject.ProjTemplate.SchoolUser);
+        }
+
+        public IEnumerator<VNProject> GetEnumerator()
+        {
+            return _projects.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
     }
 
     /// <summary>
@@ -95,8 +131,11 @@ namespace MqCenCore
 
         internal ProjectFields(VNDataStore projectDb)
         {
-            var rows = projectDb?.ExecuteQuery("SELECT * FROM [tblDtsFields]", false);
-            if (rows == null) return;
+            DataSet rows = projectDb?.ExecuteQuery("SELECT * FROM [tblDtsFields]", false);
+            if (rows == null)
+            {
+                return;
+            }
             foreach (DataRow row in rows.Tables[0].Rows)
             {
                 var field = new Field();
@@ -105,10 +144,15 @@ namespace MqCenCore
             }
         }
 
-        public Field GetField(int fieldID) => _fields.FirstOrDefault(f => f.ID == fieldID);
+        public Field GetField(int fieldID)
+        {
+            return _fields.Find(f => f.ID == fieldID);
+        }
 
-        public Field GetFirstField(string name, TableRelationshipType relationshipType) =>
-            _fields.FirstOrDefault(f => f.Name == name && f.RelationshipType == relationshipType);
+        public Field GetFirstField(string name, TableRelationshipType relationshipType)
+        {
+            return _fields.Find(f => f.Name == name && f.RelationshipType == relationshipType);
+        }
     }
 
     /// <summary>
@@ -134,11 +178,19 @@ namespace MqCenCore
         /// <summary>Adds a value by the field's ID, as text.</summary>
         public void Add(string fieldReference, string value)
         {
-            var field = Project.Fields.GetField(fieldReference.IfNullL());
+            Field field = Project.Fields.GetField(fieldReference.IfNullL());
             Add(new DeclaredDtsField(fieldReference.IfNullL(), field?.Name ?? ""), value);
         }
 
-        public override string ToString() => string.Join("&", Values.Select(v => v.Key.Name + "=" + v.Value));
+        public override string ToString()
+        {
+            var pairs = new List<string>();
+            foreach (KeyValuePair<DeclaredDtsField, object> v in Values)
+            {
+                pairs.Add(v.Key.Name + "=" + v.Value);
+            }
+            return string.Join("&", pairs);
+        }
     }
 
     /// <summary>
@@ -159,15 +211,27 @@ namespace MqCenCore
         /// </summary>
         public bool Update(int[] ids, FieldValueCollection values)
         {
-            if (ids == null || ids.Length == 0) return true;
-            foreach (var value in values.Values)
+            if (ids == null || ids.Length == 0)
             {
-                var field = _project.Fields.GetField(value.Key.ID);
+                return true;
+            }
+            foreach (KeyValuePair<DeclaredDtsField, object> value in values.Values)
+            {
+                Field field = _project.Fields.GetField(value.Key.ID);
                 var sql = new SQLStatementBuilder();
                 sql.Start_Update(field?.Table ?? _project.Table);
-                if (value.Value is int number) sql.AddUpdateSet(field?.Name ?? value.Key.Name, number);
-                else if (value.Value is DateTime date) sql.AddUpdateSet(field?.Name ?? value.Key.Name, date.ToString("yyyy-MM-dd HH:mm:ss"));
-                else sql.AddUpdateSet(field?.Name ?? value.Key.Name, value.Value.IfNull());
+                if (value.Value is int number)
+                {
+                    sql.AddUpdateSet(field?.Name ?? value.Key.Name, number);
+                }
+                else if (value.Value is DateTime date)
+                {
+                    sql.AddUpdateSet(field?.Name ?? value.Key.Name, date.ToString("yyyy-MM-dd HH:mm:ss"));
+                }
+                else
+                {
+                    sql.AddUpdateSet(field?.Name ?? value.Key.Name, value.Value.IfNull());
+                }
                 sql.AndToAllWhere("[" + DBTable.DEFAULT_FLD_ID + "] IN (" + string.Join(",", ids) + ")");
                 _project.DataStore(field?.TableDSType ?? _project.TableDSType).ExecuteNonQuery(sql);
             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 using CyneZo;
 using MqCenCore;
 using MqUtilsNET;
@@ -54,7 +53,7 @@ namespace MqRulesNET
         public IMqMailIntegrationCollection GetMailIntegrations()
         {
             var collection = new MqMailIntegrationCollection();
-            var rows = _session.DataStore(VNDataStore.DataStoreType.Definition).ExecuteQuery("SELECT * FROM [tblMailIntegrations] WHERE [nProjectID] = " + _project.ID);
+            DataSet rows = _session.DataStore(VNDataStore.DataStoreType.Definition).ExecuteQuery("SELECT * FROM [tblMailIntegrations] WHERE [nProjectID] = " + _project.ID);
             foreach (DataRow row in rows.Tables[0].Rows)
             {
                 collection.Items[VNDataRow.GetL(row, "nID")] = new MqMailIntegration(_session, _project, row);
@@ -67,9 +66,20 @@ namespace MqRulesNET
     {
         internal readonly SortedDictionary<int, IMqMailIntegration> Items = new SortedDictionary<int, IMqMailIntegration>();
 
-        public int[] Keys => Items.Keys.ToArray();
+        public int[] Keys
+        {
+            get
+            {
+                var keys = new int[Items.Count];
+                Items.Keys.CopyTo(keys, 0);
+                return keys;
+            }
+        }
 
-        public IMqMailIntegration GetItem(int key) => Items[key];
+        public IMqMailIntegration GetItem(int key)
+        {
+            return Items[key];
+        }
     }
 
     /// <summary>
@@ -114,7 +124,7 @@ namespace MqRulesNET
         public string Name { get; }
         public string EMailAddress { get; }
         public bool Enabled { get; }
-        public DateTime TimeStamp { get; }
+        public DateTime TimeStamp { get; private set; }
         public string PopHost { get; }
         public int PopPort { get; }
         public string PopUser { get; }
@@ -122,37 +132,69 @@ namespace MqRulesNET
 
         /// <summary>
         /// Makes the e-mail a new record of the project: its subject, body and sender into the fields the integration names.
-        /// The caller checks the timestamp and marks the e-mail as seen.
+        /// The caller checks the timestamp and marks the e-mail as seen; with the timestamp logic, a later message date moves the timestamp forward.
         /// </summary>
         public bool ProcessMail(MqEMail mail, bool enableTimestampLogic, bool enableRecentActivityLogging)
         {
             var values = new FieldValueCollection(_project);
-            foreach (var target in _targetFields)
+            foreach (KeyValuePair<int, Func<MqEMail, string>> target in _targetFields)
             {
                 values.Add(target.Key.ToString(), target.Value(mail));
             }
             int recordID = _project.Records.Add(values);
             MqEventLog.LogInformation("E-mail integrated into record " + recordID + " of project [" + _project.Name + "].", MqEventLog.EventLogLevel.Verbose);
+            if (enableTimestampLogic && recordID > 0 && mail.MessageDate > TimeStamp)
+            {
+                TimeStamp = mail.MessageDate;
+                var sql = new SQLStatementBuilder();
+                sql.Start_Update("tblMailIntegrations");
+                sql.AddUpdateSet("dTimeStamp", TimeStamp.ToString("yyyy-MM-dd HH:mm:ss"));
+                sql.AddEqualCondition("nID", _id);
+                _store.ExecuteNonQuery(sql);
+            }
             return recordID > 0;
         }
 
-        public List<string> GetRecentlySeenEmails() => SeenUIDs(null);
+        public List<string> GetRecentlySeenEmails()
+        {
+            return SeenUIDs(null);
+        }
 
-        public ArrayList GetUnprocessedEmails() => new ArrayList(SeenUIDs(SeenStatus.Unprocessed));
+        public ArrayList GetUnprocessedEmails()
+        {
+            return new ArrayList(SeenUIDs(SeenStatus.Unprocessed));
+        }
 
-        public void MarkRecentlySeenEmailAsProcessed(string uid, DateTime messageDate, DateTime utcDate) => Mark(uid, SeenStatus.Processed, messageDate, utcDate);
+        public void MarkRecentlySeenEmailAsProcessed(string uid, DateTime messageDate, DateTime utcDate)
+        {
+            Mark(uid, SeenStatus.Processed, messageDate, utcDate);
+        }
 
-        public void MarkRecentlySeenEmailAsFailed(string uid, DateTime messageDate, DateTime utcDate) => Mark(uid, SeenStatus.Failed, messageDate, utcDate);
+        public void MarkRecentlySeenEmailAsFailed(string uid, DateTime messageDate, DateTime utcDate)
+        {
+            Mark(uid, SeenStatus.Failed, messageDate, utcDate);
+        }
 
-        public void MarkRecentlySeenEmailAsFailed(string uid) => Mark(uid, SeenStatus.Failed, null, null);
+        public void MarkRecentlySeenEmailAsFailed(string uid)
+        {
+            Mark(uid, SeenStatus.Failed, null, null);
+        }
 
         private List<string> SeenUIDs(SeenStatus? status)
         {
             var sql = new SQLStatementBuilder();
             sql.Select("tUID", "tblRecentlySeenEmails");
             sql.AddEqualCondition("nIntegrationID", _id);
-            if (status.HasValue) sql.AddEqualCondition("nStatus", (int)status.Value);
-            return _store.ExecuteQuery(sql).Tables[0].Rows.Cast<DataRow>().Select(r => VNDataRow.Get(r, "tUID")).ToList();
+            if (status.HasValue)
+            {
+                sql.AddEqualCondition("nStatus", (int)status.Value);
+            }
+            var uids = new List<string>();
+            foreach (DataRow row in _store.ExecuteQuery(sql).Tables[0].Rows)
+            {
+                uids.Add(VNDataRow.Get(row, "tUID"));
+            }
+            return uids;
         }
 
         private void Mark(string uid, SeenStatus status, DateTime? messageDate, DateTime? utcDate)

@@ -1,8 +1,8 @@
 // Stands in for Chilkat's mail component (CHILKATMAILLib2: ChilkatMailMan2, ChilkatEmail2), with the members
-// that the mail code calls, over MailKit's POP3 client and MimeKit's messages. It holds no licence key.
+// that the mail code calls, over MailKit's POP3 client and MimeKit's messages. It holds no licence key: every
+// unlock code is refused and, as the real component left locked, its mail calls fail. Only the tests unlock it.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using MailKit.Net.Pop3;
 using MailKit.Security;
 using MimeKit;
@@ -14,12 +14,15 @@ namespace CHILKATMAILLib2
     /// </summary>
     public class ChilkatMailMan2
     {
+        /// <summary>Whether the component is unlocked: no code unlocks it; only the tests' own call sets this.</summary>
+        internal static bool UnlockedForTests;
+
         public string MailHost { get; set; } = "";
         public int MailPort { get; set; } = 110;
         public string PopUsername { get; set; } = "";
         public string PopPassword { get; set; } = "";
 
-        /// <summary>No unlock code is known here: every code is refused (0).</summary>
+        /// <summary>No unlock code is known here: every code is refused (0) and the component stays locked.</summary>
         public int UnlockComponent(string unlockCode)
         {
             return 0;
@@ -28,7 +31,13 @@ namespace CHILKATMAILLib2
         /// <summary>The UIDLs of the messages in the box.</summary>
         public string[] GetUidls()
         {
-            return Pop(pop => pop.GetMessageUids().ToArray());
+            return Pop(pop =>
+            {
+                IList<string> uids = pop.GetMessageUids();
+                string[] result = new string[uids.Count];
+                uids.CopyTo(result, 0);
+                return result;
+            });
         }
 
         /// <summary>The message of this UIDL, left in the box; null if the box holds none.</summary>
@@ -41,8 +50,13 @@ namespace CHILKATMAILLib2
             });
         }
 
+        /// <summary>Runs the call on a new connection to the box; while locked, the call fails as the real component's do.</summary>
         private T Pop<T>(Func<Pop3Client, T> action)
         {
+            if (!UnlockedForTests)
+            {
+                throw new InvalidOperationException("ChilkatMailMan2 is locked: UnlockComponent refused the unlock code, so no mail is read.");
+            }
             using (var pop = new Pop3Client())
             {
                 pop.Connect(MailHost, MailPort, SecureSocketOptions.None);
@@ -65,20 +79,56 @@ namespace CHILKATMAILLib2
         internal ChilkatEmail2(MimeMessage message)
         {
             _message = message;
-            _to = message.To.Mailboxes.ToList();
+            _to = new List<MailboxAddress>(message.To.Mailboxes);
         }
 
-        public string Subject => _message.Subject ?? "";
-        public string FromAddress => _message.From.Mailboxes.FirstOrDefault()?.Address ?? "";
-        public int NumTo => _to.Count;
-        public string GetToAddr(int index) => _to[index].Address;
+        public string Subject
+        {
+            get => _message.Subject ?? "";
+        }
+
+        public string FromAddress
+        {
+            get
+            {
+                foreach (MailboxAddress from in _message.From.Mailboxes)
+                {
+                    return from.Address;
+                }
+                return "";
+            }
+        }
+
+        public int NumTo
+        {
+            get => _to.Count;
+        }
+
+        public string GetToAddr(int index)
+        {
+            return _to[index].Address;
+        }
 
         /// <summary>The plain-text body, else the HTML body.</summary>
-        public string Body => _message.TextBody ?? _message.HtmlBody ?? "";
-        public int HasPlainTextBody() => _message.TextBody != null ? 1 : 0;
+        public string Body
+        {
+            get => _message.TextBody ?? _message.HtmlBody ?? "";
+        }
+
+        public int HasPlainTextBody()
+        {
+            return _message.TextBody != null ? 1 : 0;
+        }
 
         /// <summary>The Date header in local time, and in UTC.</summary>
-        public DateTime LocalDate => _message.Date.LocalDateTime;
-        public DateTime EmailDate => _message.Date.UtcDateTime;
+        public DateTime LocalDate
+        {
+            get => _message.Date.LocalDateTime;
+        }
+
+        public DateTime EmailDate
+        {
+            get => _message.Date.UtcDateTime;
+        }
     }
 }

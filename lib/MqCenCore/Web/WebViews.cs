@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Linq;
 using CyneZo;
 using Entities;
 using Entities.Request;
@@ -23,7 +22,10 @@ namespace MqCenCore
         }
 
         public int ID { get; set; }
-        public WebViewAttributeCollection Attributes => new WebViewAttributeCollection(_project.DataStore(VNDataStore.DataStoreType.DSWeb), ID);
+        public WebViewAttributeCollection Attributes
+        {
+            get => new WebViewAttributeCollection(_project.DataStore(VNDataStore.DataStoreType.DSWeb), ID);
+        }
     }
 
     public class WebViewAttributeCollection
@@ -91,7 +93,10 @@ namespace MqCenCore
         {
             string path = _project.DataStore(VNDataStore.DataStoreType.DSWeb).GetRow("SELECT * FROM [tblDisplayPics] WHERE [nProjectID] = " + _project.ID +
                 " AND [nRecordID] = " + _recordID + " AND [nViewID] IN (0, " + _viewID + ") ORDER BY [nViewID] DESC").Get("tPath");
-            if (path == "") return _defaults.Find(d => d.ViewID == _viewID);
+            if (path == "")
+            {
+                return _defaults.Find(d => d.ViewID == _viewID);
+            }
             bool url = path.StartsWith("http://") || path.StartsWith("https://");
             return new ViewDisplayPic
             {
@@ -102,11 +107,9 @@ namespace MqCenCore
         }
     }
 
-    /// <summary>A condition on the choices when the query string holds its key; %1 stands for the key's value.</summary>
+    /// <summary>A condition on the choices from the context of the request.</summary>
     public class ContextQuery
     {
-        public string Key { get; set; }
-        public string Where { get; set; }
     }
 
     /// <summary>
@@ -128,34 +131,41 @@ namespace MqCenCore
         /// <summary>{"results":[{"id":..,"text":..}]}; "" when there is no choice table.</summary>
         public string GetJsonForChoiceTable(NameValueCollection qs)
         {
-            var project = _session.OpenProject(_projectID);
-            var field = project.Fields.GetField(_fieldID);
-            var table = field != null ? new ChoiceTable(field, project.VNDataStores)
+            VNProject project = _session.OpenProject(_projectID);
+            Field field = project.Fields.GetField(_fieldID);
+            ChoiceTable table = field != null ? new ChoiceTable(field, project.VNDataStores)
                 : new ChoiceTable(qs["TBL"].IfNull(), (VNDataStore.DataStoreType)qs["DS"].IfNullL(), project.VNDataStores);
             int viewID = 0;
-            var sql = GetSQLForChoiceTable(_session, project, table, qs, new List<ContextQuery>(), ref viewID);
-            if (sql == null) return "";
+            SQLStatement sql = GetSQLForChoiceTable(_session, project, table, qs, new List<ContextQuery>(), ref viewID);
+            if (sql == null)
+            {
+                return "";
+            }
             return VNString.JSON_Serialize(new { results = new VNDataTable(table.ChoicesDataStore.ExecuteQuery(sql.GetSQL()).Tables[0]).ToJSON(int.MaxValue) });
         }
 
         /// <summary>
-        /// The choices as id and text: those whose name holds the search term q, within the table's and the context queries' conditions,
+        /// The choices as id and text: those of the table's where (its own " WHERE ...") whose name holds the search term q,
         /// in the table's own order if it has one; viewID is the table's layout. Null when there is no table.
         /// </summary>
         public static SQLStatement GetSQLForChoiceTable(MqCensusSessionCore session, VNProject project, ChoiceTable table, NameValueCollection qs,
             List<ContextQuery> contextQueries, ref int viewID)
         {
-            if (string.IsNullOrEmpty(table.SourceTableName)) return null;
+            if (string.IsNullOrEmpty(table.SourceTableName))
+            {
+                return null;
+            }
             viewID = table.Layout;
-            var conditions = new List<string>();
-            if (!string.IsNullOrEmpty(table.Where)) conditions.Add("(" + table.Where + ")");
-            if (qs["q"].IfNull() != "") conditions.Add("[" + table.NameField + "] LIKE '%" + qs["q"].Replace("'", "''") + "%'");
-            conditions.AddRange(contextQueries.Where(c => qs[c.Key].IfNull() != "").Select(c => "(" + c.Where.Replace("%1", qs[c.Key].Replace("'", "''")) + ")"));
+            string where = table.Where;
+            if (qs["q"].IfNull() != "")
+            {
+                where += (where == "" ? "" : " AND ") + "[" + table.NameField + "] LIKE '%" + qs["q"].Replace("'", "''") + "%'";
+            }
             return new SQLStatement(SQLStatement.StatementType.Select)
             {
                 Select = "[" + table.IDField + "] AS [id], [" + table.NameField + "] AS [text]",
                 From = "[" + table.SourceTableName + "]",
-                Where = string.Join(" AND ", conditions),
+                Where = where,
                 OrderBy = "[" + (table.CustomOrder ? ChoiceValue.FLD_SORT_ID : table.NameField) + "]"
             };
         }
@@ -176,13 +186,16 @@ namespace MqCenCore
         /// <summary>The IDs of the project's records at the location (by its name in the Location field's choice table).</summary>
         public OperationResult<FindIdResponse> FindRecordByLocation(FindIdRequest request)
         {
-            var project = _session.OpenProject(request.ProjectName);
+            VNProject project = _session.OpenProject(request.ProjectName);
             var locations = new ChoiceTable(project.Fields.GetField(Asset.DtsFields.Location.ID), project.VNDataStores);
             var sql = new SQLStatementBuilder();
             sql.Select(DBTable.DEFAULT_FLD_ID, project.Table);
             sql.AddEqualCondition(Asset.DtsFields.Location.Name, locations.GetID(request.Location));
             var result = new OperationResult<FindIdResponse> { Data = new FindIdResponse() };
-            result.Data.IdCollection.AddRange(project.DataStore(project.TableDSType).Execute_GetIDs(sql.GetSQL()).Cast<object>());
+            foreach (int id in project.DataStore(project.TableDSType).Execute_GetIDs(sql.GetSQL()))
+            {
+                result.Data.IdCollection.Add(id);
+            }
             return result;
         }
     }
@@ -202,7 +215,7 @@ namespace MqCenCore
         /// <summary>The record's values as JSON if it meets the condition; "" if not.</summary>
         public string GetInfo(int recordID, string whereClause)
         {
-            var rows = new VNDataTable(_project.ExecuteQuery("SELECT * FROM [" + _project.Table + "] WHERE [" + DBTable.DEFAULT_FLD_ID + "] = " + recordID +
+            List<Dictionary<string, object>> rows = new VNDataTable(_project.ExecuteQuery("SELECT * FROM [" + _project.Table + "] WHERE [" + DBTable.DEFAULT_FLD_ID + "] = " + recordID +
                 (whereClause == "" ? "" : " AND " + whereClause)).Tables[0]).ToJSON(1);
             return rows.Count == 0 ? "" : VNString.JSON_Serialize(rows[0]);
         }

@@ -72,7 +72,7 @@ namespace MqHRITActionExec
             {
                 UseShellExecute = false
             };
-            using (var process = Process.Start(info))
+            using (Process process = Process.Start(info))
             {
                 process.WaitForExit();
                 if (process.ExitCode != 0)
@@ -92,7 +92,7 @@ namespace MqHRITActionExec
     {
         public bool HandleSendEmail(IMqCenApp cenApp, CMqProject project, VNAction action, CMqDataStore actionsDB, string execMode)
         {
-            var settings = project.Project.Session.Settings;
+            ConfigurationItemManager settings = project.Project.Session.Settings;
             using (var smtp = new SmtpClient(settings.GetSettingValue(ConfigurationItemManager.Setting.SMTPServer), settings.GetSettingValue(ConfigurationItemManager.Setting.SMTPPort).IfNullL()))
             {
                 smtp.Send(settings.GetSettingValue(ConfigurationItemManager.Setting.EmailFrom), action.Get("Email_To"), action.Get("Email_Subject"), action.Get("Email_Body"));
@@ -108,18 +108,18 @@ namespace MqHRITActionExec
     {
         public bool HandleADTask(IMqCenApp cenApp, CMqProject project, VNAction action, CMqDataStore actionsDB, string execMode)
         {
-            var settings = project.Project.Session.Settings;
+            ConfigurationItemManager settings = project.Project.Session.Settings;
             using (var root = new DirectoryEntry(settings.GetSettingValue(ConfigurationItemManager.Setting.ADServerPath),
                 settings.GetSettingValue(ConfigurationItemManager.Setting.ADUser), settings.GetSettingValue(ConfigurationItemManager.Setting.ADPassword)))
             using (var searcher = new DirectorySearcher(root, "(|(sAMAccountName=" + action.Get("AD_Account") + ")(uid=" + action.Get("AD_Account") + "))"))
             {
-                var found = searcher.FindOne();
+                SearchResult found = searcher.FindOne();
                 if (found == null)
                 {
                     MqEventLog.LogWarning("MqActiveDirectory.HandleADTask, account not found: " + action.Get("AD_Account"));
                     return false;
                 }
-                var entry = found.GetDirectoryEntry();
+                DirectoryEntry entry = found.GetDirectoryEntry();
                 entry.Properties[action.Get("AD_Attribute")].Value = action.Get("AD_Value");
                 entry.CommitChanges();
             }
@@ -208,10 +208,18 @@ namespace MqCensusWeb65
     /// </summary>
     public class MqHDTicket
     {
+        /// <summary>
+        /// The tickets project in a session of its own, which the caller closes once the ticket is written or read; null if there is none.
+        /// </summary>
         private static VNProject OpenTicketsProject(string userName, string password, string sessionInfo, string ticketsProject)
         {
             var session = new MqCensusSessionCore();
-            return session.OpenTrustedSession(userName, sessionInfo, password) ? session.Projects.Get(ticketsProject) : null;
+            VNProject tickets = session.OpenTrustedSession(userName, sessionInfo, password) ? session.Projects.Get(ticketsProject) : null;
+            if (tickets == null)
+            {
+                session.CloseSession();
+            }
+            return tickets;
         }
 
         public bool HandleCreateHelpDeskTicket(IMqCenApp cenApp, MqHRITActionExec.VNAction action, CMqDataStore actionsDB, CMqProject project,
@@ -232,6 +240,7 @@ namespace MqCensusWeb65
             sql.AddInsertField("Employee_ID", action.Get("Employee_ID").IfNullL());
             sql.FinishInsert();
             ticketsDB.ExecuteNonQuery(sql);
+            tickets.Session.CloseSession();
             action.TicketID = ticketID;
             return action.Start(actionsDB);
         }
@@ -242,7 +251,13 @@ namespace MqCensusWeb65
         public void HandleUpdateHelpDeskTicket(MqHRITActionExec.VNAction action, VNDataStore actionsDB, string userName, string password, string sessionInfo, string hdProject)
         {
             VNProject tickets = OpenTicketsProject(userName, password, sessionInfo, hdProject);
-            if (tickets != null && new DBTable(tickets.DataStore(tickets.TableDSType), tickets.Table).GetRecordValue(action.TicketID, DBTable.DEFAULT_FLD_ID, "Close_Date").IfNull() != "")
+            if (tickets == null)
+            {
+                return;
+            }
+            string closeDate = new DBTable(tickets.DataStore(tickets.TableDSType), tickets.Table).GetRecordValue(action.TicketID, DBTable.DEFAULT_FLD_ID, "Close_Date").IfNull();
+            tickets.Session.CloseSession();
+            if (closeDate != "")
             {
                 action.Complete(actionsDB.MQDataStore);
             }

@@ -1,4 +1,6 @@
 using MqCenCore;
+using ServiceCensusCore.RequestEntities;
+using ServiceCensusCore.RequestResponseEntities;
 using ServiceCensusCore.ResponseEntities;
 using System;
 using System.Net.Http;

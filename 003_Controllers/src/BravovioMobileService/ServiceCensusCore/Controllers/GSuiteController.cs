@@ -4,6 +4,7 @@ using MqCenCore.WebRequestEntity;
 using ServiceCensusCore.RequestResponseEntities;
 using System;
 using System.Collections.Generic;
+using System.Data.OleDb;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
