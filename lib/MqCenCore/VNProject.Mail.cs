@@ -17,7 +17,10 @@ namespace MqCenCore
         }
 
         /// <summary>The project's folder of temporary data files (such as attachments).</summary>
-        public string DataFilesTempLocation => Path.Combine(Path.GetTempPath(), "census-datafiles", ID.ToString());
+        public string DataFilesTempLocation
+        {
+            get => Path.Combine(Path.GetTempPath(), "census-datafiles", ID.ToString());
+        }
     }
 
     public partial class ProjectRecords
@@ -25,7 +28,7 @@ namespace MqCenCore
         /// <summary>A new record (a row of the project's main table) with these values; its ID.</summary>
         public int Add(FieldValueCollection values)
         {
-            var store = _project.DataStore(_project.TableDSType);
+            VNDataStore store = _project.DataStore(_project.TableDSType);
             int id = store.ExecuteScalar("SELECT MAX([" + DBTable.DEFAULT_FLD_ID + "]) FROM [" + _project.Table + "]").IfNullL() + 1;
             store.ExecuteNonQuery("INSERT INTO [" + _project.Table + "] ([" + DBTable.DEFAULT_FLD_ID + "]) VALUES (" + id + ")");
             Update(new[] { id }, values);

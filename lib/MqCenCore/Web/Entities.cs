@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Entities.Common;
 using Newtonsoft.Json;
 
@@ -15,18 +14,30 @@ namespace Entities
         [JsonIgnore]
         public List<string> Messages { get; } = new List<string>();
         [JsonIgnore]
-        public bool IsOk => Result && Messages.Count == 0;
+        public bool IsOk
+        {
+            get => Result && Messages.Count == 0;
+        }
 
         /// <summary>A failed result when any of the required values is empty.</summary>
         public static OperationResult Require(params (string Name, object Value)[] values)
         {
             var result = new OperationResult();
-            result.Messages.AddRange(values.Where(v => v.Value == null || v.Value.ToString() == "" || v.Value.ToString() == "0").Select(v => v.Name + " is required"));
+            foreach ((string Name, object Value) v in values)
+            {
+                if (v.Value == null || v.Value.ToString() == "" || v.Value.ToString() == "0")
+                {
+                    result.Messages.Add(v.Name + " is required");
+                }
+            }
             result.Result = result.Messages.Count == 0;
             return result;
         }
 
-        public override string ToString() => JsonConvert.SerializeObject(this);
+        public override string ToString()
+        {
+            return JsonConvert.SerializeObject(this);
+        }
     }
 
     public class OperationResult<T> : OperationResult
@@ -50,10 +61,20 @@ namespace Entities.Common
 
     public static class HelpersTools
     {
-        public static List<ErrorCode> GetErrorCode(ErrorId id, IEnumerable<string> messages) =>
-            messages.Select(m => new ErrorCode { Id = id, Message = m }).ToList();
+        public static List<ErrorCode> GetErrorCode(ErrorId id, IEnumerable<string> messages)
+        {
+            var codes = new List<ErrorCode>();
+            foreach (string m in messages)
+            {
+                codes.Add(new ErrorCode { Id = id, Message = m });
+            }
+            return codes;
+        }
 
-        public static List<ErrorCode> GetErrorCode(ErrorId id, string message) => GetErrorCode(id, new[] { message });
+        public static List<ErrorCode> GetErrorCode(ErrorId id, string message)
+        {
+            return GetErrorCode(id, new[] { message });
+        }
     }
 }
 
@@ -66,7 +87,10 @@ namespace Entities.Request
         public string ProjectName { get; set; }
         public string Location { get; set; }
 
-        public OperationResult Validate() => OperationResult.Require(("UserName", UserName), ("ProjectName", ProjectName), ("Location", Location));
+        public OperationResult Validate()
+        {
+            return OperationResult.Require(("UserName", UserName), ("ProjectName", ProjectName), ("Location", Location));
+        }
     }
 }
 

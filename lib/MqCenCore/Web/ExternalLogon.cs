@@ -25,7 +25,10 @@ namespace MqCenCore
         }
 
         /// <summary>The Census logon page of this server, ending in the logon ID's parameter.</summary>
-        public static string GetDefaultLogonURL(HttpRequestBase request) => request.Url.GetLeftPart(UriPartial.Authority) + "/connect/logon.asp?LogonID=";
+        public static string GetDefaultLogonURL(HttpRequestBase request)
+        {
+            return request.Url.GetLeftPart(UriPartial.Authority) + "/connect/logon.asp?LogonID=";
+        }
 
         public bool SignIn(ExternalLogonInfo info, out string logonID)
         {
@@ -33,11 +36,17 @@ namespace MqCenCore
             string name = (info?.UserName).IfNull().Replace("'", "''");
             var lif = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
             var ses = new MqCensusSessionCore();
-            if (name == "" || !ses.OpenTrustedSession(lif.User, lif.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER")) return false;
+            if (name == "" || !ses.OpenTrustedSession(lif.User, lif.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+            {
+                return false;
+            }
             try
             {
                 string user = ses.DataStore(VNDataStore.DataStoreType.Users).ExecuteScalar("SELECT [UserName] FROM [tblUser] WHERE [UserName] = '" + name + "' OR [Email_1] = '" + name + "'").IfNull();
-                if (user == "") return false;
+                if (user == "")
+                {
+                    return false;
+                }
                 logonID = Guid.NewGuid().ToString("N");
                 var sql = new SQLStatementBuilder();
                 sql.Start_Insert("tblExternalLogons");

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Data;
-using System.Linq;
 using System.Web;
 using CyneZo;
 using MqUtilsNET;
@@ -15,7 +15,10 @@ namespace MqCenCore
     {
         private const string SESSION_KEY = "CenSessionCore";
 
-        public static MqCensusSessionCore Current(HttpSessionStateBase session) => session?[SESSION_KEY] as MqCensusSessionCore;
+        public static MqCensusSessionCore Current(HttpSessionStateBase session)
+        {
+            return session?[SESSION_KEY] as MqCensusSessionCore;
+        }
 
         /// <summary>
         /// The session's Census session; when there is none, or it is another user's, a trusted session is opened
@@ -23,12 +26,18 @@ namespace MqCenCore
         /// </summary>
         public static MqCensusSessionCore Get(HttpSessionStateBase session, string userContext = "")
         {
-            var ses = Current(session);
-            if (ses != null && (userContext == "" || ses.UserName == userContext)) return ses;
+            MqCensusSessionCore ses = Current(session);
+            if (ses != null && (userContext == "" || ses.UserName == userContext))
+            {
+                return ses;
+            }
             Close(session);
             var lif = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
             ses = new MqCensusSessionCore();
-            if (!ses.OpenTrustedSession(userContext == "" ? lif.User : userContext, lif.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER")) return null;
+            if (!ses.OpenTrustedSession(userContext == "" ? lif.User : userContext, lif.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+            {
+                return null;
+            }
             session[SESSION_KEY] = ses;
             return ses;
         }
@@ -55,8 +64,15 @@ namespace MqCenCore
             }
         }
 
-        public static string Get(string name) => Variables.TryGetValue(name, out string value) ? value : "";
-        public static int GetL(string name) => Get(name).IfNullL();
+        public static string Get(string name)
+        {
+            return Variables.TryGetValue(name, out string value) ? value : "";
+        }
+
+        public static int GetL(string name)
+        {
+            return Get(name).IfNullL();
+        }
     }
 
     public enum LocalizedLanguage
@@ -68,15 +84,29 @@ namespace MqCenCore
     {
         private static readonly Dictionary<LocalizedLanguage, string> Cultures = new Dictionary<LocalizedLanguage, string> { { LocalizedLanguage.English, "en-US" } };
 
-        public static string GetCultureCode(LocalizedLanguage language) => Cultures[language];
+        public static string GetCultureCode(LocalizedLanguage language)
+        {
+            return Cultures[language];
+        }
 
         /// <summary>The language code without its edition suffix ("en-US_EDU" gives "en-US").</summary>
-        public static string RemoveEdition(string language) => language.Split('_')[0];
+        public static string RemoveEdition(string language)
+        {
+            return language.Split('_')[0];
+        }
     }
 
     public static class URI
     {
-        public static string Combine(params string[] parts) => string.Join("/", parts.Select((p, i) => i == 0 ? p.TrimEnd('/') : p.Trim('/')));
+        public static string Combine(params string[] parts)
+        {
+            var trimmed = new string[parts.Length];
+            for (int i = 0; i < parts.Length; i++)
+            {
+                trimmed[i] = i == 0 ? parts[i].TrimEnd('/') : parts[i].Trim('/');
+            }
+            return string.Join("/", trimmed);
+        }
     }
 
     /// <summary>
@@ -87,8 +117,11 @@ namespace MqCenCore
         /// <summary>The query string, with the values given set.</summary>
         public static string GetQS(string qs, string project = null, string view = null, string token = null, string issue = null)
         {
-            if (project == null) return qs;
-            var values = HttpUtility.ParseQueryString(qs);
+            if (project == null)
+            {
+                return qs;
+            }
+            NameValueCollection values = HttpUtility.ParseQueryString(qs);
             values["Project"] = project;
             values["View"] = view;
             values["Token"] = token;
@@ -96,14 +129,21 @@ namespace MqCenCore
             return values.ToString();
         }
 
-        public static string GetProject(HttpRequestBase request) => request.QueryString["Project"].IfNull();
-        public static int GetIssue(HttpRequestBase request) => request.QueryString["Issue"].IfNullL();
+        public static string GetProject(HttpRequestBase request)
+        {
+            return request.QueryString["Project"].IfNull();
+        }
+
+        public static int GetIssue(HttpRequestBase request)
+        {
+            return request.QueryString["Issue"].IfNullL();
+        }
 
         /// <summary>The view (tblWebViews in the web data store) that the View value names by ID or name; 0 if none.</summary>
         public static int GetView(MqCensusSessionCore ses, HttpRequestBase request, ref string viewName)
         {
             string view = request.QueryString["View"].IfNull().Replace("'", "''");
-            var row = ses.DataStore(VNDataStore.DataStoreType.DSWeb).GetRow("SELECT * FROM [tblWebViews] WHERE [tName] = '" + view + "' OR [nID] = " + view.IfNullL());
+            VNDataRow row = ses.DataStore(VNDataStore.DataStoreType.DSWeb).GetRow("SELECT * FROM [tblWebViews] WHERE [tName] = '" + view + "' OR [nID] = " + view.IfNullL());
             viewName = row.Get("tName");
             return row.GetL("nID");
         }
@@ -136,11 +176,15 @@ namespace MqCenCore
             var sql = new SQLStatementBuilder();
             sql.SelectAll("tblViewSessions");
             sql.AddEqualCondition("tToken", token);
-            var rows = _ds.ExecuteQuery(sql).Tables[0].Rows.Cast<DataRow>().Select(r => new ViewSession
+            var rows = new List<ViewSession>();
+            foreach (DataRow r in _ds.ExecuteQuery(sql).Tables[0].Rows)
             {
-                ID = VNDataRow.GetL(r, "nID"), Token = VNDataRow.Get(r, "tToken"), User = VNDataRow.Get(r, "tUser"),
-                Project = VNDataRow.Get(r, "tProject"), View = VNDataRow.GetL(r, "nViewID")
-            }).ToList();
+                rows.Add(new ViewSession
+                {
+                    ID = VNDataRow.GetL(r, "nID"), Token = VNDataRow.Get(r, "tToken"), User = VNDataRow.Get(r, "tUser"),
+                    Project = VNDataRow.Get(r, "tProject"), View = VNDataRow.GetL(r, "nViewID")
+                });
+            }
             return rows.Count > 0 ? rows : null;
         }
 
@@ -148,7 +192,7 @@ namespace MqCenCore
         public ViewSession Create(ViewSession from)
         {
             var session = new ViewSession { Token = from.Token, User = from.User, Project = from.Project, View = from.View };
-            var rc = MqDBTools404.cenDSConnectionReturnEnum.cenDSConnectionOK;
+            MqDBTools404.cenDSConnectionReturnEnum rc = MqDBTools404.cenDSConnectionReturnEnum.cenDSConnectionOK;
             session.ID = MqCenUtils.GetNewID(_ds.MQDataStore.GetConnection(ref rc), "tblViewSessions", "nID");
             var sql = new SQLStatementBuilder();
             sql.Start_Insert("tblViewSessions");
