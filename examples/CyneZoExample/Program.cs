@@ -1,7 +1,7 @@
 // Runs one CyneZo job on the data store that the CENSUS_DB connection setting names, and prints what comes back.
 // Usage: CyneZoExample.exe <job> <arguments...>; with no job it lists them.
 using System;
-using System.Linq;
+using System.Collections.Generic;
 using CyneZo;
 using MqDBTools404;
 
@@ -14,28 +14,52 @@ class Program
         var dsColl = new VNDataStoreCollection();
         dsColl.Add(VNDataStore.DataStoreType.Definition, ds);
         dsColl.Add(VNDataStore.DataStoreType.UserFieldSystem, ds);
-        var choices = a.Length > 1 ? new ChoiceTable(a[1], VNDataStore.DataStoreType.Definition, dsColl) : null;
-        var table = a.Length > 1 ? new DBTable(ds, a[1]) : null;
-        switch (a.FirstOrDefault())
+        ChoiceTable choices = a.Length > 1 ? new ChoiceTable(a[1], VNDataStore.DataStoreType.Definition, dsColl) : null;
+        DBTable table = a.Length > 1 ? new DBTable(ds, a[1]) : null;
+        switch (a.Length > 0 ? a[0] : null)
         {
             case "choice-create": choices.CreateInDB(ds); Console.WriteLine(table.Exists()); break;
-            case "choice-add": choices.AddChoicesToDB(a.Skip(2).ToArray()); goto case "choice-all";
-            case "choice-get": var v = choices.Get(int.Parse(a[2])); Console.WriteLine($"{v.ID} {v.SortID} {v.Name}"); break;
+            case "choice-add":
+                string[] names = new string[Math.Max(a.Length - 2, 0)];
+                for (int i = 0; i < names.Length; i++)
+                {
+                    names[i] = a[i + 2];
+                }
+                choices.AddChoicesToDB(names);
+                goto case "choice-all";
+            case "choice-get": ChoiceValue v = choices.Get(int.Parse(a[2])); Console.WriteLine($"{v.ID} {v.SortID} {v.Name}"); break;
             case "choice-exists": Console.WriteLine(int.TryParse(a[2], out int id) ? choices.ValueExists(id) : choices.ValueExists(a[2])); break;
             case "choice-id": Console.WriteLine(choices.GetID(a[2])); break;
             case "choice-update": choices.UpdateChoice(int.Parse(a[2]), new ChoiceValue { Name = a[3] }); goto case "choice-all";
             case "choice-register": choices.Name = a[2]; choices.Caption = a[3]; choices.RegisterInDB(ds); goto case "choice-registry";
             case "choice-type": choices.SetListType((ChoiceTable.Type)Enum.Parse(typeof(ChoiceTable.Type), a[2])); goto case "choice-registry";
             case "choice-registry": Print(ds.ExecuteQuery("SELECT * FROM [tblDtsFieldValueTables] WHERE [tSourceTableName] = '" + a[1] + "'")); break;
-            case "choice-all": foreach (var c in new DataAccessChoiceTable(ds, a[1]).GetAll()) Console.WriteLine($"{c.ID} {c.Name}"); break;
+            case "choice-all":
+                foreach (IChoiceValue c in new DataAccessChoiceTable(ds, a[1]).GetAll())
+                {
+                    Console.WriteLine($"{c.ID} {c.Name}");
+                }
+                break;
             case "choice-field":
-                var field = LoadField(ds, a[1]);
+                Field field = LoadField(ds, a[1]);
                 var fieldChoices = new ChoiceTable(field, dsColl);
                 Console.WriteLine($"{fieldChoices.SourceTableName} {fieldChoices.ListType} {fieldChoices.IDField} {fieldChoices.NameField}: {fieldChoices.Get(int.Parse(a[2])).Name}");
                 break;
             case "alias":
-                var aliases = new DataAccessAliasTable(ds, a[1]).MatchValue(a[2], a[3]);
-                Console.WriteLine(aliases == null ? "null" : string.Join(", ", aliases.Select(x => x.Id + " " + x.Name)));
+                IEnumerable<AliasTable> aliases = new DataAccessAliasTable(ds, a[1]).MatchValue(a[2], a[3]);
+                if (aliases == null)
+                {
+                    Console.WriteLine("null");
+                }
+                else
+                {
+                    var aliasNames = new List<string>();
+                    foreach (AliasTable x in aliases)
+                    {
+                        aliasNames.Add(x.Id + " " + x.Name);
+                    }
+                    Console.WriteLine(string.Join(", ", aliasNames));
+                }
                 break;
             case "field-exists": Console.WriteLine(table.FieldExists(a[2])); break;
             case "table-exists": Console.WriteLine(table.Exists()); break;
@@ -60,7 +84,7 @@ class Program
                 Print(ds.ExecuteQuery(sql.GetSQL()));
                 break;
             case "field":
-                var def = LoadField(ds, a[1]);
+                Field def = LoadField(ds, a[1]);
                 Console.WriteLine(def.ToString() + "\n" + def.ToString(DtsFieldDef.FLD_ID_ID, DtsFieldDef.FLD_ID_NAME, DtsFieldDef.FLD_ID_GID));
                 Console.WriteLine(new DtsFieldDef(def).ToString(DtsFieldDef.FLD_ID_NAME) + " " + DtsFieldDef.EscapeFieldName(def.Name));
                 break;
@@ -80,6 +104,9 @@ class Program
 
     static void Print(System.Data.DataSet result)
     {
-        foreach (System.Data.DataRow row in result.Tables[0].Rows) Console.WriteLine(string.Join(" | ", row.ItemArray));
+        foreach (System.Data.DataRow row in result.Tables[0].Rows)
+        {
+            Console.WriteLine(string.Join(" | ", row.ItemArray));
+        }
     }
 }

@@ -19,8 +19,8 @@ class Program
             return 1;
         }
         VNProject assets = session.Projects.Get(VNProject.ProjTemplate.Assets);
-        var resourcesDat = assets.DataStore(VNDataStore.DataStoreType.MQSys).MQDataStore;
-        var actionsDat = assets.DataStore(VNDataStore.DataStoreType.Action).MQDataStore;
+        MqDBTools404.CMqDataStore resourcesDat = assets.DataStore(VNDataStore.DataStoreType.MQSys).MQDataStore;
+        MqDBTools404.CMqDataStore actionsDat = assets.DataStore(VNDataStore.DataStoreType.Action).MQDataStore;
         var plugIn = new MqHRITActionExec.MqHRITActionExec();
         switch (a.Length > 0 ? a[0] : "")
         {
@@ -41,6 +41,8 @@ class Program
         return 0;
     }
 
-    static MqHRITActionExec.actionEventType EventType(string name) =>
-        (MqHRITActionExec.actionEventType)Enum.Parse(typeof(MqHRITActionExec.actionEventType), name);
+    static MqHRITActionExec.actionEventType EventType(string name)
+    {
+        return (MqHRITActionExec.actionEventType)Enum.Parse(typeof(MqHRITActionExec.actionEventType), name);
+    }
 }

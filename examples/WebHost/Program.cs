@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Web;
@@ -17,29 +16,37 @@ public static class Program
         string dir = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../003_Controllers/src"));
         string self = typeof(Program).Assembly.Location;
         File.Copy(self, Path.Combine(dir, "bin", Path.GetFileName(self)), true);
-        var host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", dir);
+        Host host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", dir);
         var listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
         listener.Start();
         Console.WriteLine("Census web app on http://127.0.0.1:" + args[0] + "/");
         while (true)
         {
-            var context = listener.GetContext();
+            HttpListenerContext context = listener.GetContext();
             ThreadPool.QueueUserWorkItem(_ => Serve(host, context));
         }
     }
 
     private static void Serve(Host host, HttpListenerContext context)
     {
-        var request = context.Request;
+        HttpListenerRequest request = context.Request;
         var body = new MemoryStream();
         request.InputStream.CopyTo(body);
-        var headers = request.Headers.AllKeys.Select(k => new[] { k, request.Headers[k] }).ToArray();
-        var reply = host.Process(request.HttpMethod, request.Url.AbsolutePath, request.Url.Query.TrimStart('?'), headers, body.ToArray());
-        context.Response.StatusCode = reply.Status;
-        foreach (var header in reply.Headers)
+        string[] keys = request.Headers.AllKeys;
+        string[][] headers = new string[keys.Length][];
+        for (int i = 0; i < keys.Length; i++)
         {
-            if (header[0] == "Content-Length") continue;
+            headers[i] = new[] { keys[i], request.Headers[keys[i]] };
+        }
+        Reply reply = host.Process(request.HttpMethod, request.Url.AbsolutePath, request.Url.Query.TrimStart('?'), headers, body.ToArray());
+        context.Response.StatusCode = reply.Status;
+        foreach (string[] header in reply.Headers)
+        {
+            if (header[0] == "Content-Length")
+            {
+                continue;
+            }
             context.Response.Headers.Add(header[0], header[1]);
         }
         context.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
@@ -58,7 +65,10 @@ public class Reply
 /// <summary>Runs in the web app's domain and hands each request to ASP.NET.</summary>
 public class Host : MarshalByRefObject
 {
-    public override object InitializeLifetimeService() => null;
+    public override object InitializeLifetimeService()
+    {
+        return null;
+    }
 
     public Reply Process(string verb, string path, string query, string[][] headers, byte[] body)
     {
@@ -88,18 +98,88 @@ public class Worker : SimpleWorkerRequest
         _body = body;
     }
 
-    public override string GetHttpVerbName() => _verb;
-    public override int GetLocalPort() => new Uri("http://" + GetKnownRequestHeader(HeaderHost)).Port;
-    public override string GetUriPath() => _path;
-    public override string GetRawUrl() => _path + (GetQueryString() == "" ? "" : "?" + GetQueryString());
-    public override string GetKnownRequestHeader(int index) => GetUnknownRequestHeader(GetKnownRequestHeaderName(index));
-    public override string GetUnknownRequestHeader(string name) => _headers.FirstOrDefault(h => string.Equals(h[0], name, StringComparison.OrdinalIgnoreCase))?[1];
-    public override string[][] GetUnknownRequestHeaders() => _headers.Where(h => GetKnownRequestHeaderIndex(h[0]) < 0).ToArray();
-    public override byte[] GetPreloadedEntityBody() => _body;
-    public override bool IsEntireEntityBodyIsPreloaded() => true;
-    public override void SendStatus(int statusCode, string statusDescription) => Reply.Status = statusCode;
-    public override void SendKnownResponseHeader(int index, string value) => Reply.Headers.Add(new[] { GetKnownResponseHeaderName(index), value });
-    public override void SendUnknownResponseHeader(string name, string value) => Reply.Headers.Add(new[] { name, value });
-    public override void SendResponseFromMemory(byte[] data, int length) => Output.Write(data, 0, length);
-    public override void EndOfRequest() => Done.Set();
+    public override string GetHttpVerbName()
+    {
+        return _verb;
+    }
+
+    public override int GetLocalPort()
+    {
+        return new Uri("http://" + GetKnownRequestHeader(HeaderHost)).Port;
+    }
+
+    public override string GetUriPath()
+    {
+        return _path;
+    }
+
+    public override string GetRawUrl()
+    {
+        return _path + (GetQueryString() == "" ? "" : "?" + GetQueryString());
+    }
+
+    public override string GetKnownRequestHeader(int index)
+    {
+        return GetUnknownRequestHeader(GetKnownRequestHeaderName(index));
+    }
+
+    public override string GetUnknownRequestHeader(string name)
+    {
+        foreach (string[] h in _headers)
+        {
+            if (string.Equals(h[0], name, StringComparison.OrdinalIgnoreCase))
+            {
+                return h[1];
+            }
+        }
+        return null;
+    }
+
+    public override string[][] GetUnknownRequestHeaders()
+    {
+        var unknown = new List<string[]>();
+        foreach (string[] h in _headers)
+        {
+            if (GetKnownRequestHeaderIndex(h[0]) < 0)
+            {
+                unknown.Add(h);
+            }
+        }
+        return unknown.ToArray();
+    }
+
+    public override byte[] GetPreloadedEntityBody()
+    {
+        return _body;
+    }
+
+    public override bool IsEntireEntityBodyIsPreloaded()
+    {
+        return true;
+    }
+
+    public override void SendStatus(int statusCode, string statusDescription)
+    {
+        Reply.Status = statusCode;
+    }
+
+    public override void SendKnownResponseHeader(int index, string value)
+    {
+        Reply.Headers.Add(new[] { GetKnownResponseHeaderName(index), value });
+    }
+
+    public override void SendUnknownResponseHeader(string name, string value)
+    {
+        Reply.Headers.Add(new[] { name, value });
+    }
+
+    public override void SendResponseFromMemory(byte[] data, int length)
+    {
+        Output.Write(data, 0, length);
+    }
+
+    public override void EndOfRequest()
+    {
+        Done.Set();
+    }
 }

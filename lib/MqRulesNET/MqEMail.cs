@@ -26,10 +26,16 @@ namespace MqRulesNET
         /// </summary>
         public bool Load(ChilkatNative.ChilkatEmail2 mail, VNProject project, bool useTidy)
         {
-            if (mail == null) return false;
+            if (mail == null)
+            {
+                return false;
+            }
             From = mail.FromAddress;
             var to = new List<string>();
-            for (int i = 0; i < mail.NumTo; i++) to.Add(mail.GetToAddr(i));
+            for (int i = 0; i < mail.NumTo; i++)
+            {
+                to.Add(mail.GetToAddr(i));
+            }
             Recipients = string.Join(";", to);
             Subject = mail.Subject;
             Body = mail.Body;

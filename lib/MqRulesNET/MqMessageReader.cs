@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using MqCenCore;
 using MqRulesNET;
 using ChilkatNative = CHILKATMAILLib2;
@@ -21,7 +20,15 @@ namespace MqPop
             mailman.PopUsername = integration.PopUser;
             mailman.PopPassword = integration.PopPassword;
             var seen = new HashSet<string>(integration.GetRecentlySeenEmails());
-            return mailman.GetUidls().Where(uid => !seen.Contains(uid)).ToList();
+            var uids = new List<string>();
+            foreach (string uid in mailman.GetUidls())
+            {
+                if (!seen.Contains(uid))
+                {
+                    uids.Add(uid);
+                }
+            }
+            return uids;
         }
     }
 }

@@ -14,7 +14,10 @@ namespace MqUtilsNET
 
         public static int IfNullL(this object value)
         {
-            if (value == null || value is DBNull) return 0;
+            if (value == null || value is DBNull)
+            {
+                return 0;
+            }
             if (value is string text)
             {
                 return double.TryParse(text, out double number) ? (int)number : 0;
@@ -24,7 +27,10 @@ namespace MqUtilsNET
 
         public static bool IfNullBoolean(this object value)
         {
-            if (value is bool flag) return flag;
+            if (value is bool flag)
+            {
+                return flag;
+            }
             string text = IfNull(value).Trim();
             return text.Equals("true", StringComparison.OrdinalIgnoreCase) || text.Equals("yes", StringComparison.OrdinalIgnoreCase) || IfNullL(text) != 0;
         }
@@ -40,7 +46,7 @@ namespace MqUtilsNET
         public static int GetNewID(ADODB.Connection connection, string table, string field, string where = "")
         {
             string sql = "SELECT MAX([" + field + "]) FROM [" + table + "]" + (string.IsNullOrEmpty(where) ? "" : " WHERE " + where);
-            var rs = connection.Execute(sql, out object recordsAffected);
+            ADODB.Recordset rs = connection.Execute(sql, out object recordsAffected);
             return IfNullL(rs.Fields[0].Value) + 1;
         }
 

@@ -35,7 +35,11 @@ namespace MqDBTools404
 
         public string DatabaseName { get; }
         public string ConnectionString { get; }
-        public cenDSProviderType ProviderType => cenDSProviderType.cenDSProviderSQLServer;
+
+        public cenDSProviderType ProviderType
+        {
+            get => cenDSProviderType.cenDSProviderSQLServer;
+        }
 
         public ADODB.Connection GetConnection(ref cenDSConnectionReturnEnum returnCode)
         {
@@ -88,8 +92,8 @@ namespace MqDBTools404
         public void Load()
         {
             _values.Clear();
-            var returnCode = cenDSConnectionReturnEnum.cenDSConnectionOK;
-            var rs = _dataStore.GetConnection(ref returnCode).Execute("SELECT [" + _idField + "], [tName] FROM [" + _table + "]", out object affected);
+            cenDSConnectionReturnEnum returnCode = cenDSConnectionReturnEnum.cenDSConnectionOK;
+            ADODB.Recordset rs = _dataStore.GetConnection(ref returnCode).Execute("SELECT [" + _idField + "], [tName] FROM [" + _table + "]", out object affected);
             for (; !rs.EOF; rs.MoveNext())
             {
                 _values.Add(new KeyValuePair<int, string>(Convert.ToInt32(rs.Fields[0].Value), Convert.ToString(rs.Fields[1].Value)));
@@ -102,7 +106,15 @@ namespace MqDBTools404
         public int GetFirstIDFromName(ref string name, ref int index)
         {
             string wanted = name;
-            index = _values.FindIndex(value => string.Equals(value.Value, wanted, StringComparison.OrdinalIgnoreCase));
+            index = -1;
+            for (int i = 0; i < _values.Count; i++)
+            {
+                if (string.Equals(_values[i].Value, wanted, StringComparison.OrdinalIgnoreCase))
+                {
+                    index = i;
+                    break;
+                }
+            }
             return index < 0 ? 0 : _values[index].Key;
         }
     }

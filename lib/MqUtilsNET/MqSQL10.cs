@@ -17,7 +17,10 @@ namespace MqSQL10
         /// </summary>
         public string FormatValue(string value, short fieldType, cenDSProviderType providerType, bool forLikeClause)
         {
-            if (!DateTime.TryParse(value, out DateTime date)) return "";
+            if (!DateTime.TryParse(value, out DateTime date))
+            {
+                return "";
+            }
             string text = fieldType == FIELD_TYPE_TIME ? "1900-01-01 " + date.ToString("HH:mm:ss") : date.ToString("yyyy-MM-dd");
             return providerType == cenDSProviderType.cenDSProviderAccess ? "#" + text + "#" : "'" + text + "'";
         }

@@ -51,13 +51,22 @@ namespace CyneZo
             _table = table;
         }
 
-        public void AddEqualCondition(string field, int value) => _conditions.Add("[" + field + "] = " + value);
+        public void AddEqualCondition(string field, int value)
+        {
+            _conditions.Add("[" + field + "] = " + value);
+        }
 
-        public void AddEqualCondition(string field, string value) => _conditions.Add("[" + field + "] = " + Literal(value));
+        public void AddEqualCondition(string field, string value)
+        {
+            _conditions.Add("[" + field + "] = " + Literal(value));
+        }
 
         public void AndToAllWhere(string where)
         {
-            if (!string.IsNullOrWhiteSpace(where)) _conditions.Add("(" + where + ")");
+            if (!string.IsNullOrWhiteSpace(where))
+            {
+                _conditions.Add("(" + where + ")");
+            }
         }
 
         public void Sort(string field, OrderDirection direction)
@@ -65,15 +74,30 @@ namespace CyneZo
             _orderBy = " ORDER BY [" + field + "]" + (direction == OrderDirection.Descending ? " DESC" : " ASC");
         }
 
-        public void AddUpdateSet(string field, int value) => AddSet(field, value.ToString());
+        public void AddUpdateSet(string field, int value)
+        {
+            AddSet(field, value.ToString());
+        }
 
-        public void AddUpdateSet(string field, string value) => AddSet(field, Literal(value));
+        public void AddUpdateSet(string field, string value)
+        {
+            AddSet(field, Literal(value));
+        }
 
-        public void AddInsertField(string field, int value) => AddSet(field, value.ToString());
+        public void AddInsertField(string field, int value)
+        {
+            AddSet(field, value.ToString());
+        }
 
-        public void AddInsertField(string field, string value) => AddSet(field, Literal(value));
+        public void AddInsertField(string field, string value)
+        {
+            AddSet(field, Literal(value));
+        }
 
-        public void AddInsertField(string field, bool value) => AddSet(field, value ? "1" : "0");
+        public void AddInsertField(string field, bool value)
+        {
+            AddSet(field, value ? "1" : "0");
+        }
 
         public void FinishInsert()
         {
@@ -89,7 +113,10 @@ namespace CyneZo
                     return _insertSQL;
                 case SQLStatement.StatementType.Update:
                     var sets = new List<string>();
-                    for (int i = 0; i < _setFields.Count; i++) sets.Add("[" + _setFields[i] + "] = " + _setValues[i]);
+                    for (int i = 0; i < _setFields.Count; i++)
+                    {
+                        sets.Add("[" + _setFields[i] + "] = " + _setValues[i]);
+                    }
                     return "UPDATE [" + _table + "] SET " + string.Join(", ", sets) + where;
                 case SQLStatement.StatementType.Delete:
                     return "DELETE FROM [" + _table + "]" + where;

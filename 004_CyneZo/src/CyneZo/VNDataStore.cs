@@ -29,13 +29,25 @@ namespace CyneZo
         }
 
         public CMqDataStore MQDataStore { get; }
-        public string DatabaseName => MQDataStore.DatabaseName;
-        public string DatabaseFullName => MQDataStore.DatabaseName;
-        public cenDSProviderType ProviderType => MQDataStore.ProviderType;
+
+        public string DatabaseName
+        {
+            get => MQDataStore.DatabaseName;
+        }
+
+        public string DatabaseFullName
+        {
+            get => MQDataStore.DatabaseName;
+        }
+
+        public cenDSProviderType ProviderType
+        {
+            get => MQDataStore.ProviderType;
+        }
 
         private ADODB.Recordset Execute(string sql)
         {
-            var returnCode = cenDSConnectionReturnEnum.cenDSConnectionOK;
+            cenDSConnectionReturnEnum returnCode = cenDSConnectionReturnEnum.cenDSConnectionOK;
             return MQDataStore.GetConnection(ref returnCode).Execute(sql, out object recordsAffected);
         }
 
@@ -46,13 +58,19 @@ namespace CyneZo
         {
             try
             {
-                var rs = Execute(sql);
+                ADODB.Recordset rs = Execute(sql);
                 var table = new DataTable();
-                for (int i = 0; i < rs.Fields.Count; i++) table.Columns.Add(rs.Fields[i].Name, rs.Fields[i].Type);
+                for (int i = 0; i < rs.Fields.Count; i++)
+                {
+                    table.Columns.Add(rs.Fields[i].Name, rs.Fields[i].Type);
+                }
                 for (; !rs.EOF; rs.MoveNext())
                 {
-                    var row = table.NewRow();
-                    for (int i = 0; i < rs.Fields.Count; i++) row[i] = rs.Fields[i].Value;
+                    DataRow row = table.NewRow();
+                    for (int i = 0; i < rs.Fields.Count; i++)
+                    {
+                        row[i] = rs.Fields[i].Value;
+                    }
                     table.Rows.Add(row);
                 }
                 var dataSet = new DataSet();
@@ -61,32 +79,44 @@ namespace CyneZo
             }
             catch (Exception ex)
             {
-                if (logErrors) MqEventLog.LogError("VNDataStore.ExecuteQuery, SQL: " + sql + "\n" + ex.Message);
+                if (logErrors)
+                {
+                    MqEventLog.LogError("VNDataStore.ExecuteQuery, SQL: " + sql + "\n" + ex.Message);
+                }
                 return null;
             }
         }
 
-        public DataSet ExecuteQuery(SQLStatementBuilder sql) => ExecuteQuery(sql.GetSQL());
+        public DataSet ExecuteQuery(SQLStatementBuilder sql)
+        {
+            return ExecuteQuery(sql.GetSQL());
+        }
 
         /// <summary>
         /// The first value that the SQL selects, or null.
         /// </summary>
         public object ExecuteScalar(string sql)
         {
-            var rs = Execute(sql);
+            ADODB.Recordset rs = Execute(sql);
             return rs.Fields.Count == 0 || rs.EOF ? null : rs.Fields[0].Value;
         }
 
-        public object ExecuteScalar(SQLStatementBuilder sql) => ExecuteScalar(sql.GetSQL());
+        public object ExecuteScalar(SQLStatementBuilder sql)
+        {
+            return ExecuteScalar(sql.GetSQL());
+        }
 
         public int ExecuteNonQuery(string sql)
         {
-            var returnCode = cenDSConnectionReturnEnum.cenDSConnectionOK;
+            cenDSConnectionReturnEnum returnCode = cenDSConnectionReturnEnum.cenDSConnectionOK;
             MQDataStore.GetConnection(ref returnCode).Execute(sql, out object recordsAffected);
             return Convert.ToInt32(recordsAffected);
         }
 
-        public int ExecuteNonQuery(SQLStatementBuilder sql) => ExecuteNonQuery(sql.GetSQL());
+        public int ExecuteNonQuery(SQLStatementBuilder sql)
+        {
+            return ExecuteNonQuery(sql.GetSQL());
+        }
 
         /// <summary>
         /// The first column of every row that the SQL selects.
@@ -94,26 +124,38 @@ namespace CyneZo
         public int[] Execute_GetIDs(string sql)
         {
             var ids = new List<int>();
-            for (var rs = Execute(sql); !rs.EOF; rs.MoveNext()) ids.Add(rs.Fields[0].Value.IfNullL());
+            for (ADODB.Recordset rs = Execute(sql); !rs.EOF; rs.MoveNext())
+            {
+                ids.Add(rs.Fields[0].Value.IfNullL());
+            }
             return ids.ToArray();
         }
 
         public VNDataRow GetRow(string sql)
         {
-            var ds = ExecuteQuery(sql);
+            DataSet ds = ExecuteQuery(sql);
             return new VNDataRow(ds != null && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null);
         }
 
-        public DBTable GetTable(string tableName) => new DBTable(this, tableName);
+        public DBTable GetTable(string tableName)
+        {
+            return new DBTable(this, tableName);
+        }
     }
 
     public class VNDataStoreCollection
     {
         private readonly Dictionary<int, VNDataStore> _dataStores = new Dictionary<int, VNDataStore>();
 
-        public void Add(VNDataStore.DataStoreType type, VNDataStore dataStore) => _dataStores[(int)type] = dataStore;
+        public void Add(VNDataStore.DataStoreType type, VNDataStore dataStore)
+        {
+            _dataStores[(int)type] = dataStore;
+        }
 
-        public VNDataStore Get(int type) => _dataStores.TryGetValue(type, out VNDataStore ds) ? ds : null;
+        public VNDataStore Get(int type)
+        {
+            return _dataStores.TryGetValue(type, out VNDataStore ds) ? ds : null;
+        }
     }
 
     /// <summary>
@@ -128,19 +170,39 @@ namespace CyneZo
             _row = row;
         }
 
-        public string Get(string column) => Get(_row, column);
-        public int GetL(string column) => GetL(_row, column);
+        public string Get(string column)
+        {
+            return Get(_row, column);
+        }
 
-        private static object Value(DataRow row, string column) =>
-            row != null && row.Table.Columns.Contains(column) ? row[column] : null;
+        public int GetL(string column)
+        {
+            return GetL(_row, column);
+        }
 
-        public static string Get(DataRow row, string column) => Value(row, column).IfNull();
-        public static int GetL(DataRow row, string column) => Value(row, column).IfNullL();
-        public static bool GetB(DataRow row, string column) => Value(row, column).IfNullBoolean();
+        private static object Value(DataRow row, string column)
+        {
+            return row != null && row.Table.Columns.Contains(column) ? row[column] : null;
+        }
+
+        public static string Get(DataRow row, string column)
+        {
+            return Value(row, column).IfNull();
+        }
+
+        public static int GetL(DataRow row, string column)
+        {
+            return Value(row, column).IfNullL();
+        }
+
+        public static bool GetB(DataRow row, string column)
+        {
+            return Value(row, column).IfNullBoolean();
+        }
 
         public static DateTime GetD(DataRow row, string column)
         {
-            var value = Value(row, column);
+            object value = Value(row, column);
             return value == null || value is DBNull ? DateTime.MinValue : Convert.ToDateTime(value);
         }
     }
@@ -156,7 +218,7 @@ namespace CyneZo
             sql.SelectAll(table);
             sql.AddEqualCondition(intField, intValue);
             sql.AddEqualCondition(textField, textValue);
-            var result = ds.ExecuteQuery(sql);
+            DataSet result = ds.ExecuteQuery(sql);
             return result != null && result.Tables[0].Rows.Count > 0;
         }
     }
