@@ -11,7 +11,10 @@ namespace ServiceCensusCore.RequestEntities
         public int RecordId { get; set; }
         public Dictionary<string, string> fieldValues { get; set; }
 
-        public OperationResult Validate() => OperationResult.Require(("UserName", UserName), ("ProjectName", ProjectName), ("RecordId", RecordId));
+        public OperationResult Validate()
+        {
+            return OperationResult.Require(("UserName", UserName), ("ProjectName", ProjectName), ("RecordId", RecordId));
+        }
     }
 
     public class DtsRecordBatchRequest
@@ -27,7 +30,10 @@ namespace ServiceCensusCore.RequestEntities
         public int LayoutID { get; set; }
         public int FieldTemplate { get; set; }
 
-        public override string ToString() => $"QueryID={QueryID}&LayoutID={LayoutID}&FieldTemplate={FieldTemplate}";
+        public override string ToString()
+        {
+            return $"QueryID={QueryID}&LayoutID={LayoutID}&FieldTemplate={FieldTemplate}";
+        }
     }
 
     public class FindDtsRecordRequest
@@ -54,6 +60,9 @@ namespace ServiceCensusCore.RequestResponseEntities
         public string Redirect { get; set; }
         public string Message { get; set; }
 
-        public override string ToString() => Newtonsoft.Json.JsonConvert.SerializeObject(this);
+        public override string ToString()
+        {
+            return Newtonsoft.Json.JsonConvert.SerializeObject(this);
+        }
     }
 }

@@ -14,6 +14,7 @@ using Google.Apis.Auth;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Auth.OAuth2.Mvc;
+using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Auth.OAuth2.Web;
 using Google.Apis.Json;
 using Google.Apis.Services;
@@ -42,11 +43,17 @@ namespace ServiceCensusCore
 
         public override IAuthorizationCodeFlow Flow { get; }
 
-        public override string GetUserId(Controller controller) => GetUserId(controller.Session);
+        public override string GetUserId(Controller controller)
+        {
+            return GetUserId(controller.Session);
+        }
 
         public static string GetUserId(HttpSessionStateBase session)
         {
-            if (session["GoogleUserID"] == null) session["GoogleUserID"] = Guid.NewGuid().ToString("N");
+            if (session["GoogleUserID"] == null)
+            {
+                session["GoogleUserID"] = Guid.NewGuid().ToString("N");
+            }
             return (string)session["GoogleUserID"];
         }
     }
@@ -67,7 +74,7 @@ namespace GSuiteAPI
         /// </summary>
         public bool ConfigureAuthentication(MqCensusSessionCore census)
         {
-            var settings = census.Settings;
+            ConfigurationItemManager settings = census.Settings;
             string clientID = settings.GetSettingValue(Setting.GoogleClientID), authURL = settings.GetSettingValue(Setting.GoogleAuthURL), tokenURL = settings.GetSettingValue(Setting.GoogleTokenURL);
             AuthResources.AppFlowMetadata = clientID == "" || authURL == "" || tokenURL == "" ? null : new AppFlowMetadata(new AuthorizationCodeFlow(new AuthorizationCodeFlow.Initializer(authURL, tokenURL)
             {
@@ -85,10 +92,13 @@ namespace GSuiteAPI
         public async Task<StandardResponse> OpenDirectoryService(MqCensusSessionCore census, Controller controller)
         {
             var response = new StandardResponse { Result = false, Redirect = "/connect/GSuite/NotEnabled.htm", Message = "Google sign-in is not configured." };
-            if (AuthResources.AppFlowMetadata == null && !ConfigureAuthentication(census)) return response;
-            var flow = AuthResources.AppFlowMetadata;
-            var url = controller.Request.Url;
-            var auth = await new AuthorizationCodeWebApp(flow.Flow, url.GetLeftPart(UriPartial.Authority) + flow.AuthCallback, url.ToString())
+            if (AuthResources.AppFlowMetadata == null && !ConfigureAuthentication(census))
+            {
+                return response;
+            }
+            AppFlowMetadata flow = AuthResources.AppFlowMetadata;
+            Uri url = controller.Request.Url;
+            AuthorizationCodeWebApp.AuthResult auth = await new AuthorizationCodeWebApp(flow.Flow, url.GetLeftPart(UriPartial.Authority) + flow.AuthCallback, url.ToString())
                 .AuthorizeAsync(flow.GetUserId(controller), CancellationToken.None);
             if (auth.Credential == null)
             {
@@ -108,16 +118,19 @@ namespace GSuiteAPI
             return response;
         }
 
-        private IList<ChromeOsDevice> ChromeOsDevices() => _directory.Chromeosdevices.List(Customer).Execute().Chromeosdevices ?? new List<ChromeOsDevice>();
+        private IList<ChromeOsDevice> ChromeOsDevices()
+        {
+            return _directory.Chromeosdevices.List(Customer).Execute().Chromeosdevices ?? new List<ChromeOsDevice>();
+        }
 
         /// <summary>
         /// Adds each Chrome OS device that the project's table lacks (by Device_ID) and updates its serial number, model, organization unit and status.
         /// </summary>
         public bool ImportDevices(VNProject project)
         {
-            var ds = project.DataStore(project.TableDSType);
-            var rc = MqDBTools404.cenDSConnectionReturnEnum.cenDSConnectionOK;
-            foreach (var device in ChromeOsDevices())
+            VNDataStore ds = project.DataStore(project.TableDSType);
+            MqDBTools404.cenDSConnectionReturnEnum rc = MqDBTools404.cenDSConnectionReturnEnum.cenDSConnectionOK;
+            foreach (ChromeOsDevice device in ChromeOsDevices())
             {
                 int id = ds.GetRow("SELECT [nID] FROM [" + project.Table + "] WHERE [Device_ID] = '" + device.DeviceId.Replace("'", "''") + "'").GetL("nID");
                 var sql = new SQLStatementBuilder();
@@ -145,8 +158,18 @@ namespace GSuiteAPI
         /// <summary>Moves the devices with these serial numbers into the organization unit; false if none is found.</summary>
         public bool UpdateDevicesOU(string[] serialNumbers, string orgUnit)
         {
-            var ids = ChromeOsDevices().Where(d => serialNumbers.Contains(d.SerialNumber)).Select(d => d.DeviceId).ToList();
-            if (ids.Count == 0) return false;
+            var ids = new List<string>();
+            foreach (ChromeOsDevice d in ChromeOsDevices())
+            {
+                if (serialNumbers.Contains(d.SerialNumber))
+                {
+                    ids.Add(d.DeviceId);
+                }
+            }
+            if (ids.Count == 0)
+            {
+                return false;
+            }
             _directory.Chromeosdevices.MoveDevicesToOu(new ChromeOsMoveDevicesToOu { DeviceIds = ids }, Customer, orgUnit).Execute();
             return true;
         }
@@ -154,18 +177,26 @@ namespace GSuiteAPI
         /// <summary>Disables the device with this serial number; false if it is not found.</summary>
         public bool DisableDevice(string serialNumber)
         {
-            var device = ChromeOsDevices().FirstOrDefault(d => d.SerialNumber == serialNumber);
-            if (device == null) return false;
-            _directory.Chromeosdevices.Action(new ChromeOsDeviceAction { Action = "disable" }, Customer, device.DeviceId).Execute();
-            return true;
+            foreach (ChromeOsDevice device in ChromeOsDevices())
+            {
+                if (device.SerialNumber == serialNumber)
+                {
+                    _directory.Chromeosdevices.Action(new ChromeOsDeviceAction { Action = "disable" }, Customer, device.DeviceId).Execute();
+                    return true;
+                }
+            }
+            return false;
         }
 
         /// <summary>The Google user signed in by the request's browser (the e-mail of its ID token); null if none.</summary>
         public ExternalLogonInfo GetLogonInfo(HttpRequestBase request)
         {
-            var flow = AuthResources.AppFlowMetadata;
-            var token = flow?.Flow.LoadTokenAsync(AppFlowMetadata.GetUserId(request.RequestContext.HttpContext.Session), CancellationToken.None).Result;
-            if (token?.IdToken == null) return null;
+            AppFlowMetadata flow = AuthResources.AppFlowMetadata;
+            TokenResponse token = flow?.Flow.LoadTokenAsync(AppFlowMetadata.GetUserId(request.RequestContext.HttpContext.Session), CancellationToken.None).Result;
+            if (token?.IdToken == null)
+            {
+                return null;
+            }
             string payload = token.IdToken.Split('.')[1];
             payload = Encoding.UTF8.GetString(Convert.FromBase64String(payload.Replace('-', '+').Replace('_', '/').PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=')));
             return new ExternalLogonInfo { UserName = NewtonsoftJsonSerializer.Instance.Deserialize<GoogleJsonWebSignature.Payload>(payload).Email };

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
@@ -15,10 +14,18 @@ namespace ServiceCensusCore.Controllers
         {
             string token = request["Token"].IfNull();
             string state = request["state"].IfNull();
-            if (token != "" || state == "") return token;
-            using (var sha = SHA1.Create())
+            if (token != "" || state == "")
             {
-                return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(state)).Select(b => b.ToString("x2")));
+                return token;
+            }
+            using (SHA1 sha = SHA1.Create())
+            {
+                string hex = "";
+                foreach (byte b in sha.ComputeHash(Encoding.UTF8.GetBytes(state)))
+                {
+                    hex += b.ToString("x2");
+                }
+                return hex;
             }
         }
     }

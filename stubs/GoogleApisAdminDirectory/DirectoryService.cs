@@ -16,10 +16,22 @@ namespace Google.Apis.Admin.Directory.directory_v1
             Chromeosdevices = new ChromeosdevicesResource(this);
         }
 
-        public override string Name => "admin";
-        public override string BaseUri => BaseUriOverride ?? "https://admin.googleapis.com/";
-        public override string BasePath => "";
-        public override IList<string> Features => new string[0];
+        public override string Name
+        {
+            get => "admin";
+        }
+        public override string BaseUri
+        {
+            get => BaseUriOverride ?? "https://admin.googleapis.com/";
+        }
+        public override string BasePath
+        {
+            get => "";
+        }
+        public override IList<string> Features
+        {
+            get => new string[0];
+        }
         public virtual ChromeosdevicesResource Chromeosdevices { get; }
     }
 
@@ -32,15 +44,25 @@ namespace Google.Apis.Admin.Directory.directory_v1
             _service = service;
         }
 
-        private string Path(string customerId) => "admin/directory/v1/customer/" + customerId + "/devices/chromeos";
+        private string Path(string customerId)
+        {
+            return "admin/directory/v1/customer/" + customerId + "/devices/chromeos";
+        }
 
-        public DirectoryRequest<ChromeOsDevices> List(string customerId) => new DirectoryRequest<ChromeOsDevices>(_service, HttpMethod.Get, Path(customerId));
+        public DirectoryRequest<ChromeOsDevices> List(string customerId)
+        {
+            return new DirectoryRequest<ChromeOsDevices>(_service, HttpMethod.Get, Path(customerId));
+        }
 
-        public DirectoryRequest<string> MoveDevicesToOu(ChromeOsMoveDevicesToOu body, string customerId, string orgUnitPath) =>
-            new DirectoryRequest<string>(_service, HttpMethod.Post, Path(customerId) + "/moveDevicesToOu?orgUnitPath=" + System.Uri.EscapeDataString(orgUnitPath), body);
+        public DirectoryRequest<string> MoveDevicesToOu(ChromeOsMoveDevicesToOu body, string customerId, string orgUnitPath)
+        {
+            return new DirectoryRequest<string>(_service, HttpMethod.Post, Path(customerId) + "/moveDevicesToOu?orgUnitPath=" + System.Uri.EscapeDataString(orgUnitPath), body);
+        }
 
-        public DirectoryRequest<string> Action(ChromeOsDeviceAction body, string customerId, string resourceId) =>
-            new DirectoryRequest<string>(_service, HttpMethod.Post, Path(customerId) + "/" + resourceId + "/action", body);
+        public DirectoryRequest<string> Action(ChromeOsDeviceAction body, string customerId, string resourceId)
+        {
+            return new DirectoryRequest<string>(_service, HttpMethod.Post, Path(customerId) + "/" + resourceId + "/action", body);
+        }
     }
 
     /// <summary>A request to the directory; Execute sends it with the service's authorized client and reads the answer.</summary>
@@ -62,9 +84,15 @@ namespace Google.Apis.Admin.Directory.directory_v1
         public TResponse Execute()
         {
             var request = new HttpRequestMessage(_method, _service.BaseUri + _path);
-            if (_body != null) request.Content = new StringContent(_service.SerializeObject(_body), Encoding.UTF8, "application/json");
-            var response = _service.HttpClient.SendAsync(request).Result;
-            if (!response.IsSuccessStatusCode) throw new GoogleApiException(_service.Name, (int)response.StatusCode + " " + _path);
+            if (_body != null)
+            {
+                request.Content = new StringContent(_service.SerializeObject(_body), Encoding.UTF8, "application/json");
+            }
+            HttpResponseMessage response = _service.HttpClient.SendAsync(request).Result;
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new GoogleApiException(_service.Name, (int)response.StatusCode + " " + _path);
+            }
             return _service.DeserializeResponse<TResponse>(response).Result;
         }
     }

@@ -1,5 +1,6 @@
 // Stands in for AuthorizationCodeActionFilter of Google.Apis.Auth.Mvc (Google's MVC sign-in package, which is not served).
-using System.Linq;
+using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Web.Mvc;
 using Google.Apis.Auth.OAuth2.Responses;
 
@@ -12,10 +13,18 @@ namespace Google.Apis.Auth.OAuth2.Mvc.Filters
     {
         public override void OnActionExecuting(ActionExecutingContext filterContext)
         {
-            var query = filterContext.HttpContext.Request.QueryString;
-            foreach (var parameter in filterContext.ActionDescriptor.GetParameters().Where(p => p.ParameterType == typeof(AuthorizationCodeResponseUrl)))
+            NameValueCollection query = filterContext.HttpContext.Request.QueryString;
+            foreach (ParameterDescriptor parameter in filterContext.ActionDescriptor.GetParameters())
             {
-                filterContext.ActionParameters[parameter.ParameterName] = new AuthorizationCodeResponseUrl(query.AllKeys.ToDictionary(k => k, k => query[k]));
+                if (parameter.ParameterType == typeof(AuthorizationCodeResponseUrl))
+                {
+                    var values = new Dictionary<string, string>();
+                    foreach (string k in query.AllKeys)
+                    {
+                        values.Add(k, query[k]);
+                    }
+                    filterContext.ActionParameters[parameter.ParameterName] = new AuthorizationCodeResponseUrl(values);
+                }
             }
         }
     }

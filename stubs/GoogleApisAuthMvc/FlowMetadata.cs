@@ -9,7 +9,10 @@ namespace Google.Apis.Auth.OAuth2.Mvc
     /// </summary>
     public abstract class FlowMetadata
     {
-        public virtual string AuthCallback => "/AuthCallback/IndexAsync";
+        public virtual string AuthCallback
+        {
+            get => "/AuthCallback/IndexAsync";
+        }
 
         public abstract IAuthorizationCodeFlow Flow { get; }
 

@@ -18,9 +18,15 @@ namespace System.Web
 {
     public static class HttpContextBaseExtensions
     {
-        public static OwinContext GetOwinContext(this HttpContextBase context) => new OwinContext(context);
+        public static OwinContext GetOwinContext(this HttpContextBase context)
+        {
+            return new OwinContext(context);
+        }
 
-        public static OwinContext GetOwinContext(this HttpRequestBase request) => new OwinContext(request.RequestContext.HttpContext);
+        public static OwinContext GetOwinContext(this HttpRequestBase request)
+        {
+            return new OwinContext(request.RequestContext.HttpContext);
+        }
     }
 }
 
@@ -60,17 +66,31 @@ namespace Microsoft.Owin.Security
             _context = context;
         }
 
-        public ClaimsPrincipal User => _context.User as ClaimsPrincipal;
+        public ClaimsPrincipal User
+        {
+            get => _context.User as ClaimsPrincipal;
+        }
 
-        public IEnumerable<AuthenticationDescription> GetAuthenticationTypes() =>
-            new[] { OwinHttpModule.CookieType, OwinHttpModule.OpenIdConnectType }.Select(t => new AuthenticationDescription { AuthenticationType = t });
+        public IEnumerable<AuthenticationDescription> GetAuthenticationTypes()
+        {
+            foreach (string t in new[] { OwinHttpModule.CookieType, OwinHttpModule.OpenIdConnectType })
+            {
+                yield return new AuthenticationDescription { AuthenticationType = t };
+            }
+        }
 
         /// <summary>Signing out of the cookie type forgets the browser's sign-in and drops its cookie.</summary>
         public void SignOut(params string[] authenticationTypes)
         {
-            if (!authenticationTypes.Contains(OwinHttpModule.CookieType)) return;
-            var cookie = _context.Request.Cookies[OwinHttpModule.CookieName];
-            if (cookie != null) OwinHttpModule.Tickets.TryRemove(cookie.Value, out _);
+            if (!authenticationTypes.Contains(OwinHttpModule.CookieType))
+            {
+                return;
+            }
+            HttpCookie cookie = _context.Request.Cookies[OwinHttpModule.CookieName];
+            if (cookie != null)
+            {
+                OwinHttpModule.Tickets.TryRemove(cookie.Value, out _);
+            }
             _context.Response.Cookies.Add(new HttpCookie(OwinHttpModule.CookieName, "") { Expires = DateTime.Now.AddDays(-1) });
             _context.User = new ClaimsPrincipal(new ClaimsIdentity());
         }
@@ -103,17 +123,23 @@ namespace Microsoft.Owin.Host.SystemWeb
 
         private static void Authenticate(HttpContext context)
         {
-            var cookie = context.Request.Cookies[CookieName];
-            if (cookie != null && Tickets.TryGetValue(cookie.Value, out ClaimsPrincipal user)) context.User = user;
-            if (context.Request.Path != "/signin-oidc" || string.IsNullOrEmpty(Authority)) return;
+            HttpCookie cookie = context.Request.Cookies[CookieName];
+            if (cookie != null && Tickets.TryGetValue(cookie.Value, out ClaimsPrincipal user))
+            {
+                context.User = user;
+            }
+            if (context.Request.Path != "/signin-oidc" || string.IsNullOrEmpty(Authority))
+            {
+                return;
+            }
             using (var client = new HttpClient())
             {
                 var form = new Dictionary<string, string> { { "grant_type", "authorization_code" }, { "code", context.Request.QueryString["code"] } };
-                var answer = client.PostAsync(Authority + "token", new FormUrlEncodedContent(form)).Result;
+                HttpResponseMessage answer = client.PostAsync(Authority + "token", new FormUrlEncodedContent(form)).Result;
                 if (answer.IsSuccessStatusCode)
                 {
                     string payload = JObject.Parse(answer.Content.ReadAsStringAsync().Result).Value<string>("id_token").Split('.')[1];
-                    var claims = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload.Replace('-', '+').Replace('_', '/').PadRight(payload.Length + (4 - payload.Length % 4) % 4, '='))));
+                    JObject claims = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload.Replace('-', '+').Replace('_', '/').PadRight(payload.Length + (4 - payload.Length % 4) % 4, '='))));
                     var identity = new ClaimsIdentity(new[]
                     {
                         new Claim("name", claims.Value<string>("name")),

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 using CyneZo;
 using MqCenCore;
 using MqDBTools404;
@@ -62,7 +61,10 @@ namespace MqHRITActionExec
         public DateTime ExecEnd { get; set; }
 
         /// <summary>A column of the action's record.</summary>
-        internal string Get(string column) => VNDataRow.Get(_row, column);
+        internal string Get(string column)
+        {
+            return VNDataRow.Get(_row, column);
+        }
 
         /// <summary>
         /// The status that a person gave the action in the actions project (Action_Status).
@@ -96,7 +98,10 @@ namespace MqHRITActionExec
             return true;
         }
 
-        private static string DateLiteral(DateTime date) => date == DateTime.MinValue ? "NULL" : "'" + date.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+        private static string DateLiteral(DateTime date)
+        {
+            return date == DateTime.MinValue ? "NULL" : "'" + date.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+        }
     }
 
     /// <summary>
@@ -112,14 +117,44 @@ namespace MqHRITActionExec
             string sql = "SELECT [tblActionExec].[nID] AS [ExecID], [nStatus], [nTicketID], [dExecStart], [dExecEnd], [tblDts].*"
                 + " FROM [tblActionExec] INNER JOIN [tblDts] ON [tblDts].[nID] = [tblActionExec].[nActionID]"
                 + (string.IsNullOrEmpty(where) ? "" : " WHERE " + where) + " ORDER BY [tblActionExec].[nID], [nOrder], [nCompositeID]";
-            foreach (DataRow row in actionsDB.ExecuteQuery(sql).Tables[0].Rows) _actions.Add(new VNAction(row));
+            foreach (DataRow row in actionsDB.ExecuteQuery(sql).Tables[0].Rows)
+            {
+                _actions.Add(new VNAction(row));
+            }
         }
 
-        public bool Exists(int actionID) => _actions.Any(a => a.ID == actionID);
+        public bool Exists(int actionID)
+        {
+            foreach (VNAction a in _actions)
+            {
+                if (a.ID == actionID)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
 
-        public VNAction Item(int actionID) => _actions.First(a => a.ID == actionID);
+        public VNAction Item(int actionID)
+        {
+            foreach (VNAction a in _actions)
+            {
+                if (a.ID == actionID)
+                {
+                    return a;
+                }
+            }
+            throw new InvalidOperationException("Sequence contains no matching element");
+        }
 
-        public IEnumerator<VNAction> GetEnumerator() => _actions.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator<VNAction> GetEnumerator()
+        {
+            return _actions.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
     }
 }
