@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using CyneZo;
 using MqCenCore;
 using MqDBTools404;
@@ -125,26 +126,12 @@ namespace MqHRITActionExec
 
         public bool Exists(int actionID)
         {
-            foreach (VNAction a in _actions)
-            {
-                if (a.ID == actionID)
-                {
-                    return true;
-                }
-            }
-            return false;
+            return _actions.Exists(a => a.ID == actionID);
         }
 
         public VNAction Item(int actionID)
         {
-            foreach (VNAction a in _actions)
-            {
-                if (a.ID == actionID)
-                {
-                    return a;
-                }
-            }
-            throw new InvalidOperationException("Sequence contains no matching element");
+            return _actions.First(a => a.ID == actionID);
         }
 
         public IEnumerator<VNAction> GetEnumerator()
