@@ -106,15 +106,7 @@ namespace MqDBTools404
         public int GetFirstIDFromName(ref string name, ref int index)
         {
             string wanted = name;
-            index = -1;
-            for (int i = 0; i < _values.Count; i++)
-            {
-                if (string.Equals(_values[i].Value, wanted, StringComparison.OrdinalIgnoreCase))
-                {
-                    index = i;
-                    break;
-                }
-            }
+            index = _values.FindIndex(value => string.Equals(value.Value, wanted, StringComparison.OrdinalIgnoreCase));
             return index < 0 ? 0 : _values[index].Key;
         }
     }
