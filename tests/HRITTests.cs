@@ -101,6 +101,18 @@ public class HRITTests
     }
 
     [Fact]
+    public void ResourceOfTwoAssignmentsIsDeprovisionedOnce()
+    {
+        _assets.ExecuteNonQuery("UPDATE [tblDts] SET [Asset_Type] = 2 WHERE [nID] = 15");
+        _assets.ExecuteNonQuery("INSERT INTO [tblEmpRes] VALUES (4, 15, 301)");
+
+        new MqHRITActionExec.MqHRITActionExec().ExecuteActions(_session);
+
+        Assert.Equal(5, Resource(15, "Status"));
+        Assert.Equal(new[] { 6, 22 }, _assets.Execute_GetIDs("SELECT [nActID] FROM [tblActRes] WHERE [nResID] = 15 ORDER BY 1"));
+    }
+
+    [Fact]
     public void UnfinishedActionsWait()
     {
         _actions.ExecuteNonQuery("UPDATE [tblDts] SET [Action_Status] = NULL, [Approval] = NULL, [Command] = 'exit 3' WHERE [nID] IN (1, 7, 9)");

@@ -18,26 +18,32 @@ class Program
             Console.Error.WriteLine("The session could not be opened for " + logon.User);
             return 1;
         }
-        VNProject assets = session.Projects.Get(VNProject.ProjTemplate.Assets);
-        MqDBTools404.CMqDataStore resourcesDat = assets.DataStore(VNDataStore.DataStoreType.MQSys).MQDataStore;
-        MqDBTools404.CMqDataStore actionsDat = assets.DataStore(VNDataStore.DataStoreType.Action).MQDataStore;
-        var plugIn = new MqHRITActionExec.MqHRITActionExec();
-        switch (a.Length > 0 ? a[0] : "")
+        try
         {
-            case "employee":
-                plugIn.AddActionsToBeExecuted(resourcesDat, actionsDat, int.Parse(a[1]), EventType(a[2]), session.CenSessionApp);
-                break;
-            case "resource":
-                plugIn.AddActionsToBeExecutedByResource(resourcesDat, actionsDat, int.Parse(a[1]), int.Parse(a[2]), EventType(a[3]), session.CenSessionApp);
-                break;
-            case "execute":
-                plugIn.ExecuteActions(session);
-                break;
-            default:
-                Console.Error.WriteLine("choices: employee <id> <type> | resource <id> <status> <type> | execute");
-                return 1;
+            VNProject assets = session.Projects.Get(VNProject.ProjTemplate.Assets);
+            MqDBTools404.CMqDataStore resourcesDat = assets.DataStore(VNDataStore.DataStoreType.MQSys).MQDataStore;
+            MqDBTools404.CMqDataStore actionsDat = assets.DataStore(VNDataStore.DataStoreType.Action).MQDataStore;
+            var plugIn = new MqHRITActionExec.MqHRITActionExec();
+            switch (a.Length > 0 ? a[0] : "")
+            {
+                case "employee":
+                    plugIn.AddActionsToBeExecuted(resourcesDat, actionsDat, int.Parse(a[1]), EventType(a[2]), session.CenSessionApp);
+                    break;
+                case "resource":
+                    plugIn.AddActionsToBeExecutedByResource(resourcesDat, actionsDat, int.Parse(a[1]), int.Parse(a[2]), EventType(a[3]), session.CenSessionApp);
+                    break;
+                case "execute":
+                    plugIn.ExecuteActions(session);
+                    break;
+                default:
+                    Console.Error.WriteLine("choices: employee <id> <type> | resource <id> <status> <type> | execute");
+                    return 1;
+            }
         }
-        session.CloseSession();
+        finally
+        {
+            session.CloseSession();
+        }
         return 0;
     }
 

@@ -68,7 +68,8 @@ namespace MqHRITActionExec
         {
             string command = action.Get("Command");
             bool unix = Environment.OSVersion.Platform == PlatformID.Unix;
-            var info = new ProcessStartInfo(unix ? "/bin/sh" : "cmd.exe", (unix ? "-c \"" : "/c \"") + command.Replace("\"", "\\\"") + "\"")
+            // sh takes the command as one quoted argument; cmd.exe /s takes it as written between the outer quotes
+            var info = new ProcessStartInfo(unix ? "/bin/sh" : "cmd.exe", (unix ? "-c \"" + command.Replace("\"", "\\\"") : "/s /c \"" + command) + "\"")
             {
                 UseShellExecute = false
             };

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -666,6 +667,8 @@ namespace MqHRITActionExec
 
                 if (ds != null && ds.Tables[0].Rows.Count > 0 && session.Projects.Exists(RESOURCE_PROJECT_ID))
                 {
+                    // the joins give a row for each action and assignment of a resource: handle each resource once
+                    List<int> handled = new List<int>();
                     foreach (DataRow row in ds.Tables[0].Rows)
                     {
                         int iResID = VNDataRow.GetL(row, "nID");
@@ -673,10 +676,10 @@ namespace MqHRITActionExec
                         MqApproval myApproval = new MqApproval();
 
                         //See if all hiring approval actions are complete
-                        if (!(type == actionEventType.provisioning ) || (myApproval.AllHiringApprovalActionsAreComplete(iEmpID, actDatDB)))
+                        if (!handled.Contains(iResID) && (!(type == actionEventType.provisioning ) || (myApproval.AllHiringApprovalActionsAreComplete(iEmpID, actDatDB))))
                         {
-                        
-                            if (row["nActID"] == null) // no actions
+                            handled.Add(iResID);
+                            if (row.IsNull("nActID")) // no actions
                             {
                                 MqEventLog.LogInformation("No actions for " + iResID, MqEventLog.EventLogLevel.Debug);
                                 SetResourceStatus(iResID, (int)statusTest, session);
