@@ -43,6 +43,7 @@ namespace MqMailCheck
                 long memused = curProc.PrivateMemorySize64;
                 MqEventLog.LogInformation("Memory" + iIndex + ":" + memused + "," + curProc.Id);
                 ProcessMailForAllProjects();
+                curProc.Refresh();
                 memused = curProc.PrivateMemorySize64;                
                 MqEventLog.LogInformation("Memory" + iIndex + " after all projects :" + memused + "," + curProc.Id);
             }
@@ -74,14 +75,13 @@ namespace MqMailCheck
         /// </summary>
         private void ProcessMailForAllProjects()
         {
-            MqCensusSessionCore session;
+            MqCensusSessionCore session = new MqCensusSessionCore();
             
             try
             {
                 //Start Processing..
                 MqEventLog.LogInformation("IncomingMailMonitor.ProcessMailForAllProjects, Process all projects ", MqEventLog.EventLogLevel.Diagnostic);
 
-                session = new MqCensusSessionCore();
                 VNLogonInfoFile vnLogonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
 
                 if (session.OpenTrustedSession(vnLogonInfo.User, vnLogonInfo.CenSessionFile, "SERVICE_SESSION_KEY_PLACEHOLDER"))
@@ -124,14 +124,6 @@ namespace MqMailCheck
                 IncomingEmailIntegrityChecker integrityChecker = new IncomingEmailIntegrityChecker();
                 integrityChecker.Start();
 
-                session.CloseSession();
-
-                if (session is IDisposable)
-                {
-                    ((IDisposable)(object)session).Dispose();
-                    session = null;
-                }
-
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
                 GC.Collect();
@@ -139,6 +131,16 @@ namespace MqMailCheck
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+            }
+            finally
+            {
+                session.CloseSession();
+
+                if (session is IDisposable)
+                {
+                    ((IDisposable)(object)session).Dispose();
+                    session = null;
+                }
             }
         }
 

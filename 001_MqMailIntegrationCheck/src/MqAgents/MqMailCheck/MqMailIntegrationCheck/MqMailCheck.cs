@@ -59,12 +59,11 @@ namespace MqMailCheck
         protected override void OnStart(string[] args)
         {
 
+            MqCensusSessionCore session = new MqCensusSessionCore();
             try
             {
-                MqCensusSessionCore session;
                 string sDecodedServiceSession = "SERVICE_SESSION_KEY_PLACEHOLDER";
 
-                session = new MqCensusSessionCore();
                 VNLogonInfoFile vnLogonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                 if (session.OpenTrustedSession(vnLogonInfo.User, vnLogonInfo.CenSessionFile, sDecodedServiceSession))
                 {
@@ -76,11 +75,14 @@ namespace MqMailCheck
                         _timer.Start();
                     }
                 }
-                session.CloseSession();
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+            }
+            finally
+            {
+                session.CloseSession();
             }
         }
 
@@ -101,7 +103,11 @@ namespace MqMailCheck
 
             GC.Collect();
 
-            _timer.Start();
+            // not again once OnStop has stopped the service while the mail was processed
+            if (_runningState.Running)
+            {
+                _timer.Start();
+            }
 
         }
         /// <summary>
