@@ -57,6 +57,42 @@ public class AuthTests : IClassFixture<WebHostFixture>
     }
 
     [Fact]
+    public void ChromeOSDevicesOfEveryPageAreImported()
+    {
+        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+        free.Stop();
+        var directory = new HttpListener();
+        directory.Prefixes.Add(url);
+        directory.Start();
+        System.Threading.Tasks.Task.Run(() =>
+        {
+            while (true)
+            {
+                HttpListenerContext c = directory.GetContext();
+                string n = c.Request.QueryString["pageToken"] == null ? "1" : "2";
+                byte[] body = Encoding.UTF8.GetBytes("{\"chromeosdevices\":[{\"deviceId\":\"pg-" + n + "\",\"serialNumber\":\"PG-" + n + "\"}]" + (n == "1" ? ",\"nextPageToken\":\"p2\"}" : "}"));
+                c.Response.OutputStream.Write(body, 0, body.Length);
+                c.Response.Close();
+            }
+        });
+        _def.ExecuteNonQuery("UPDATE [tblSettings] SET [tValue] = '" + url + "' WHERE [tName] = 'GoogleDirectoryURL'");
+        try
+        {
+            SignInWithGoogle("admin@example.org");
+            Location("/GSuite/ChomeOSDevicesToXML");
+            Assert.Equal("pg-2", Device("Device_ID", "PG-2"));
+        }
+        finally
+        {
+            _def.ExecuteNonQuery("UPDATE [tblSettings] SET [tValue] = 'http://127.0.0.1:8930/' WHERE [tName] = 'GoogleDirectoryURL'");
+            _def.ExecuteNonQuery("DELETE FROM [tblMDMDevices] WHERE [Device_ID] LIKE 'pg-%'");
+            directory.Stop();
+        }
+    }
+
+    [Fact]
     public void ConfigureReadsTheSignInSettingsAnew()
     {
         _def.ExecuteNonQuery("DELETE FROM [tblSettings] WHERE [tName] = 'GoogleAuthURL'");

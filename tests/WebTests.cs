@@ -68,6 +68,19 @@ public class WebTests : IClassFixture<WebHostFixture>
     }
 
     [Fact]
+    public void HostServesOnAfterAClientLeavesMidRequest()
+    {
+        Assert.Equal("3", Get("/VNMathCalc/APlusB_Curr?V1=1&V2=2&L=en-US"));
+        using (var left = new System.Net.Sockets.TcpClient("127.0.0.1", _web.Base.Port))
+        {
+            byte[] request = Encoding.ASCII.GetBytes("POST /VNMathCalc/APlusB_Curr HTTP/1.1\r\nHost: " + _web.Base.Authority + "\r\nContent-Length: 100\r\n\r\nabc");
+            left.GetStream().Write(request, 0, request.Length);
+        }
+        System.Threading.Thread.Sleep(1500);
+        Assert.Equal("3", Get("/VNMathCalc/APlusB_Curr?V1=1&V2=2&L=en-US"));
+    }
+
+    [Fact]
     public void WebGetDataFillsTheViewsFieldListEscaped()
     {
         Assert.Equal("<res><name>Laptop &lt;Dell&gt; &amp; dock</name><sn>SN-20</sn><tag>AT-20</tag></res>", Get("/VNWeb/GetData?ID=20&Proj=1&View=1"));

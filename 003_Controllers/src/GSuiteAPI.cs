@@ -120,7 +120,16 @@ namespace GSuiteAPI
 
         private IList<ChromeOsDevice> ChromeOsDevices()
         {
-            return _directory.Chromeosdevices.List(Customer).Execute().Chromeosdevices ?? new List<ChromeOsDevice>();
+            var devices = new List<ChromeOsDevice>();
+            ChromeosdevicesResource.ListRequest list = _directory.Chromeosdevices.List(Customer);
+            do
+            {
+                ChromeOsDevices page = list.Execute();
+                devices.AddRange(page.Chromeosdevices ?? new List<ChromeOsDevice>());
+                list.PageToken = page.NextPageToken;
+            }
+            while (!string.IsNullOrEmpty(list.PageToken));
+            return devices;
         }
 
         /// <summary>

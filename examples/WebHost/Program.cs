@@ -24,7 +24,17 @@ public static class Program
         while (true)
         {
             HttpListenerContext context = listener.GetContext();
-            ThreadPool.QueueUserWorkItem(_ => Serve(host, context));
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    Serve(host, context);
+                }
+                catch (Exception)
+                {
+                    context.Response.Abort();
+                }
+            });
         }
     }
 

@@ -49,9 +49,9 @@ namespace Google.Apis.Admin.Directory.directory_v1
             return "admin/directory/v1/customer/" + customerId + "/devices/chromeos";
         }
 
-        public DirectoryRequest<ChromeOsDevices> List(string customerId)
+        public ListRequest List(string customerId)
         {
-            return new DirectoryRequest<ChromeOsDevices>(_service, HttpMethod.Get, Path(customerId));
+            return new ListRequest(_service, Path(customerId));
         }
 
         public DirectoryRequest<string> MoveDevicesToOu(ChromeOsMoveDevicesToOu body, string customerId, string orgUnitPath)
@@ -62,6 +62,22 @@ namespace Google.Apis.Admin.Directory.directory_v1
         public DirectoryRequest<string> Action(ChromeOsDeviceAction body, string customerId, string resourceId)
         {
             return new DirectoryRequest<string>(_service, HttpMethod.Post, Path(customerId) + "/" + resourceId + "/action", body);
+        }
+
+        /// <summary>One page of the customer's Chrome OS devices: the first, or the one that PageToken names.</summary>
+        public class ListRequest : DirectoryRequest<ChromeOsDevices>
+        {
+            public ListRequest(DirectoryService service, string path) : base(service, HttpMethod.Get, path)
+            {
+            }
+
+            /// <summary>The NextPageToken of the page before.</summary>
+            public string PageToken { get; set; }
+
+            protected override string Query
+            {
+                get => PageToken == null ? "" : "?pageToken=" + System.Uri.EscapeDataString(PageToken);
+            }
         }
     }
 
@@ -81,9 +97,15 @@ namespace Google.Apis.Admin.Directory.directory_v1
             _body = body;
         }
 
+        /// <summary>The query string that follows the path.</summary>
+        protected virtual string Query
+        {
+            get => "";
+        }
+
         public TResponse Execute()
         {
-            var request = new HttpRequestMessage(_method, _service.BaseUri + _path);
+            var request = new HttpRequestMessage(_method, _service.BaseUri + _path + Query);
             if (_body != null)
             {
                 request.Content = new StringContent(_service.SerializeObject(_body), Encoding.UTF8, "application/json");
@@ -104,6 +126,8 @@ namespace Google.Apis.Admin.Directory.directory_v1.Data
     {
         [JsonProperty("chromeosdevices")]
         public IList<ChromeOsDevice> Chromeosdevices { get; set; }
+        [JsonProperty("nextPageToken")]
+        public string NextPageToken { get; set; }
     }
 
     public class ChromeOsDevice
