@@ -121,6 +121,7 @@ namespace ServiceCensusCore.Controllers
 						{
 							MqEventLog.LogWarning("URLDispatcher - Unable to open the trusted session");
 						}
+						sessionCore.CloseSession();
 					}
 					else
 					{

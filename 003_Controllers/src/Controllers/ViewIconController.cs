@@ -43,6 +43,7 @@ namespace ServiceCensusCore.Controllers
                 DisplayPic displayPic = new DisplayPic(proj, id, viewID, _defaultViewIcons);
 
                 ViewDisplayPic locatedPicPath = displayPic.Get();
+                proj.Close();
 
                 if (locatedPicPath != null)
                 {

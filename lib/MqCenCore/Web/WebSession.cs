@@ -117,15 +117,27 @@ namespace MqCenCore
         /// <summary>The query string, with the values given set.</summary>
         public static string GetQS(string qs, string project = null, string view = null, string token = null, string issue = null)
         {
-            if (project == null)
+            if (project == null && view == null && token == null && issue == null)
             {
                 return qs;
             }
             NameValueCollection values = HttpUtility.ParseQueryString(qs);
-            values["Project"] = project;
-            values["View"] = view;
-            values["Token"] = token;
-            values["Issue"] = issue;
+            if (project != null)
+            {
+                values["Project"] = project;
+            }
+            if (view != null)
+            {
+                values["View"] = view;
+            }
+            if (token != null)
+            {
+                values["Token"] = token;
+            }
+            if (issue != null)
+            {
+                values["Issue"] = issue;
+            }
             return values.ToString();
         }
 

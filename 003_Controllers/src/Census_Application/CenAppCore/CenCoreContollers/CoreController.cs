@@ -90,7 +90,17 @@ namespace ServiceCensusCore.Controllers
                         fvc.Add(request.fieldValues);
                         result.Result = dtsRec.Update(fvc);
                     }
+                    else
+                    {
+                        result.Result = false;
+                        result.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.Unexpected, "Unable to open the trusted session");
+                    }
                     ses.CloseSession();
+                }
+                else
+                {
+                    result.Result = false;
+                    result.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.Unexpected, validationResult.Messages);
                 }
             }
             catch (Exception ex)
@@ -123,6 +133,11 @@ namespace ServiceCensusCore.Controllers
                     result.Data = mgr.GetInfo(request.RecordId, whereClause);
 
 
+                }
+                else
+                {
+                    result.Result = false;
+                    result.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.Unexpected, validationResult.Messages);
                 }
             }
             catch (Exception ex)

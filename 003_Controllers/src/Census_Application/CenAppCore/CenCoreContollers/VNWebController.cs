@@ -37,6 +37,7 @@ namespace ServiceCensusCore.Controllers
                     {
                         MqEventLog.LogWarning("Failed to open session");
                     }
+                    ses.CloseSession();
                 }
             }
             catch (Exception ex)
@@ -76,7 +77,7 @@ namespace ServiceCensusCore.Controllers
                     if (fieldList != "")
                     {
                         DataSet ds = proj.ExecuteQuery(SQL);
-                        if (ds.Tables[0]!=null && ds.Tables[0].Rows[0]!=null)
+                        if (ds.Tables[0]!=null && ds.Tables[0].Rows.Count > 0)
                         {
                             result = fieldList;
                             foreach (DataColumn dc in ds.Tables[0].Columns)
@@ -106,21 +107,24 @@ namespace ServiceCensusCore.Controllers
             {
                 // first check if sqlString was saved to the Global State
                 string psSQL = "";
-                if (GlobalState.WebFieldSQLs.Exists(x => x.ViewID == view.ID))
+                lock (GlobalState.WebFieldSQLs)
                 {
-                    psSQL = (GlobalState.WebFieldSQLs.Find(x => x.ViewID == view.ID)).SQL;
-                }
-
-                if (psSQL == "")
-                {
-                    // retrieve sqlString from attributes
-                    psSQL = view.Attributes.GetValue(WebViewAttributeCollection.Attribute.SrvFldSQL);
-                    if (psSQL != "")
+                    if (GlobalState.WebFieldSQLs.Exists(x => x.ViewID == view.ID))
                     {
-                        WebFieldSQL jsSQL = new WebFieldSQL();
-                        jsSQL.ViewID = view.ID;
-                        jsSQL.SQL = psSQL;
-                        GlobalState.WebFieldSQLs.Add(jsSQL);
+                        psSQL = (GlobalState.WebFieldSQLs.Find(x => x.ViewID == view.ID)).SQL;
+                    }
+
+                    if (psSQL == "")
+                    {
+                        // retrieve sqlString from attributes
+                        psSQL = view.Attributes.GetValue(WebViewAttributeCollection.Attribute.SrvFldSQL);
+                        if (psSQL != "")
+                        {
+                            WebFieldSQL jsSQL = new WebFieldSQL();
+                            jsSQL.ViewID = view.ID;
+                            jsSQL.SQL = psSQL;
+                            GlobalState.WebFieldSQLs.Add(jsSQL);
+                        }
                     }
                 }
 
@@ -145,7 +149,7 @@ namespace ServiceCensusCore.Controllers
 
     public static class GlobalState
     {
-        static List<WebFieldSQL> _sqls;
+        static List<WebFieldSQL> _sqls = new List<WebFieldSQL>();
         public static List<WebFieldSQL> WebFieldSQLs
         {
             get
