@@ -72,6 +72,25 @@ public class CyneZoTests
     }
 
     [Fact]
+    public void ChoiceTableFromFieldLooksUpItsIDAndNameColumns()
+    {
+        string name = TestDb.NewName("tblCode");
+        _ds.ExecuteNonQuery("CREATE TABLE [" + name + "] ([nCode] [int] NOT NULL, [tName] [varchar] (255) NULL, [tLabel] [varchar] (255) NULL)");
+        _ds.ExecuteNonQuery("INSERT INTO [" + name + "] VALUES (7, 'Seven', 'Sept')");
+        new ChoiceTable(name, VNDataStore.DataStoreType.Definition, _dsColl).RegisterInDB(_ds);
+        var field = new Field { ChoiceTable = name, ChoiceTable_DSType = VNDataStore.DataStoreType.Definition, ChoiceTable_IDField = "nCode", ChoiceTable_NameField = "tLabel", ChoiceTable_Where = "" };
+        var choices = new ChoiceTable(field, _dsColl);
+
+        ChoiceValue value = choices.Get(7);
+        Assert.Equal("7 Sept", value.ID + " " + value.Name);
+        Assert.True(choices.ValueExists(7));
+        Assert.True(choices.ValueExists("Sept"));
+        Assert.False(choices.ValueExists("Seven"));
+        // The lookup list takes its names from tName.
+        Assert.Equal(7, choices.GetID("Seven"));
+    }
+
+    [Fact]
     public void RegisterInDBInsertsOnceThenUpdates()
     {
         var choices = NewChoiceTable("A");
@@ -104,7 +123,8 @@ public class CyneZoTests
         Assert.True(table.AddField("fText", DataType.Text, 20));
         Assert.Equal(columns + 13, table.GetColumnCount());
 
-        _ds.ExecuteNonQuery("INSERT INTO [" + choices.SourceTableName + "] ([nID], [fText], [fMemo], [fCurrency], [fDecimal]) VALUES (1, 'abc', 'long', 12.5, 0.25)");
+        _ds.ExecuteNonQuery("INSERT INTO [" + choices.SourceTableName + "] ([nID], [fText], [fMemo], [fCurrency], [fDecimal], [fPassword]) VALUES (1, 'abc', 'long', 12.5, 0.25, 'secret')");
+        Assert.Equal("secret", table.GetRecordValue(1, "nID", "fPassword"));
         Assert.Equal(false, table.GetRecordValue(1, "nID", "fBoolean"));
         Assert.Equal(12.5m, table.GetRecordValue(1, "nID", "fCurrency"));
 
@@ -153,6 +173,9 @@ public class CyneZoTests
         sql.MakeTopN(1);
         Assert.StartsWith("SELECT  TOP 1 [nID]", sql.GetSQL());
         Assert.Equal("Warehouse", Assert.Single(_ds.ExecuteQuery(sql.GetSQL()).Tables[0].Rows.Cast<System.Data.DataRow>())["tName"]);
+
+        var delete = new SQLStatement(SQLStatement.StatementType.Delete) { From = "[tblLocation]", Where = "[nID] = 9" };
+        Assert.Equal(delete.GetSQL(), delete.Clone().GetSQL());
     }
 
     [Fact]

@@ -47,7 +47,9 @@ namespace MqUtilsNET
         {
             string sql = "SELECT MAX([" + field + "]) FROM [" + table + "]" + (string.IsNullOrEmpty(where) ? "" : " WHERE " + where);
             ADODB.Recordset rs = connection.Execute(sql, out object recordsAffected);
-            return IfNullL(rs.Fields[0].Value) + 1;
+            int newID = IfNullL(rs.Fields[0].Value) + 1;
+            rs.Close();
+            return newID;
         }
 
         /// <summary>

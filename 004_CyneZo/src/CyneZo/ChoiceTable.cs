@@ -205,8 +205,11 @@ namespace CyneZo
                 var sql = new SQLStatementBuilder();
 
                 sql.SelectAll(SourceTableName);
-                sql.AddEqualCondition(FLD_ID, choiceID);
-                newValue.Load(ChoicesDataStore.GetRow(sql.GetSQL()));
+                sql.AddEqualCondition(IDField, choiceID);
+                VNDataRow row = ChoicesDataStore.GetRow(sql.GetSQL());
+                newValue.Load(row);
+                newValue.ID = row.GetL(IDField);
+                newValue.Name = row.Get(NameField);
                 retValue = newValue;
             } else {
                 retValue = _choiceValues.First(choiceVal => (choiceVal.ID == choiceID));
@@ -218,12 +221,12 @@ namespace CyneZo
         public bool ValueExists(Int32 choiceID)
         {
             var table = new DBTable(ChoicesDataStore, SourceTableName);
-            return table.RecordExists(choiceID, FLD_ID);
+            return table.RecordExists(choiceID, IDField);
         }
         public bool ValueExists(string choiceName)
         {
             var table = new DBTable(ChoicesDataStore, SourceTableName);
-            return table.RecordExists(FLD_NAME, choiceName);
+            return table.GetRecordID(NameField, choiceName, IDField) != DBTable.ID_NotFound;
         }
 
         public Int32 GetID(String sChoiceName)
@@ -241,7 +244,7 @@ namespace CyneZo
                         m_oMqLookupValueCol = new CMqLookupValCol();
                         CMqDataStore ds = _dsColl.Get((Int32)this.DSType).MQDataStore;
                         string tbl = this.SourceTableName;
-                        string id = "";
+                        string id = this.IDField;
                         m_oMqLookupValueCol.Initialize(ref ds, ref tbl, ref id);
                         m_oMqLookupValueCol.Load();
                     } else {

@@ -24,6 +24,7 @@ namespace CyneZo
             this.Name = dr.Get(FLD_NAME);
             this.SortID = dr.GetL(FLD_SORT_ID);
             this.DependentValue = dr.GetL(FLD_DEPENDENT_ID);
+            bRetVal = true;
 
             return bRetVal;
         }

@@ -78,7 +78,7 @@ namespace CyneZo
         private string GetSQLFieldDefinition(string fieldName, DataType dataType, int dataSize)
         {
             var dataTypeDefinition = DataTypeConverter.ConvertToSQLName(dataType, dataSize);
-            if (dataType == DataType.Text)
+            if (dataType == DataType.Text || dataType == DataType.Password)
             {
                 dataTypeDefinition += " (" + dataSize + ")";
             }

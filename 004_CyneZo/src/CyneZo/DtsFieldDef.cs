@@ -200,6 +200,10 @@ namespace CyneZo
                     LabelCaption = row[FLD_NAME_LABEL_CAPTION].IfNull();
                     AliasSourceTable = row[FLD_NAME_ALIAS_SOURCE_TABLE].IfNull();
                     BoundControlName = row[FLD_NAME_BOUND_CTRL].IfNull();
+                    if (string.IsNullOrEmpty(BoundControlName))
+                    {
+                        BoundControlName = GetDefaultBoundControlName(ID);
+                    }
 
                     ChoiceTable_IDField = row[FLD_NAME_VALUE_TABLE_ID_FIELD].IfNull();
                     if (string.IsNullOrEmpty(ChoiceTable_IDField))
@@ -290,7 +294,7 @@ namespace CyneZo
                 var rand = new Random();
 
                 var randNum = rand.Next(1000, 9999).ToString();
-                while (name.IndexOf(randNum) > 0) randNum = rand.Next(1000, 9999).ToString();
+                while (name.IndexOf(randNum) >= 0) randNum = rand.Next(1000, 9999).ToString();
 
                 var cleanName = name;
                 char charFound = ' ';

@@ -24,7 +24,7 @@ namespace CyneZo
             set
             {
                 _select = value;
-                if (!_select.Trim().StartsWith("SELECT ".Trim()))
+                if (_select != null && !_select.Trim().StartsWith("SELECT ".Trim(), System.StringComparison.OrdinalIgnoreCase))
                 {
                     _select = "SELECT " + _select;
                 }
@@ -38,7 +38,7 @@ namespace CyneZo
             set
             {
                 _from = value;
-                if (!_from.Trim().StartsWith(" FROM ".Trim()))
+                if (_from != null && !_from.Trim().StartsWith(" FROM ".Trim(), System.StringComparison.OrdinalIgnoreCase))
                 {
                     _from = " FROM " + _from;
                 }
@@ -59,6 +59,10 @@ namespace CyneZo
                         _where = " WHERE " + _where;
                     }
                 }
+                else
+                {
+                    _where = "";
+                }
             }
         }
 
@@ -71,7 +75,7 @@ namespace CyneZo
                 _orderBy = value;
                 if (!string.IsNullOrWhiteSpace(value))
                 {
-                    if (!_orderBy.Trim().StartsWith(" ORDER BY ".Trim()))
+                    if (!_orderBy.Trim().StartsWith(" ORDER BY ".Trim(), System.StringComparison.OrdinalIgnoreCase))
                     {
                         _orderBy = " ORDER BY " + _orderBy;
                     }
@@ -92,10 +96,14 @@ namespace CyneZo
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     _groupBy = value;
-                    if (!_groupBy.Trim().StartsWith(" GROUP BY ".Trim()))
+                    if (!_groupBy.Trim().StartsWith(" GROUP BY ".Trim(), System.StringComparison.OrdinalIgnoreCase))
                     {
                         _groupBy = " GROUP BY " + _groupBy;
                     }
+                }
+                else
+                {
+                    _groupBy = "";
                 }
             }
         }
@@ -109,10 +117,14 @@ namespace CyneZo
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     _union = value;
-                    if (!_union.Trim().StartsWith(" UNION ".Trim()))
+                    if (!_union.Trim().StartsWith(" UNION ".Trim(), System.StringComparison.OrdinalIgnoreCase))
                     {
                         _union = " UNION " + _union;
                     }
+                }
+                else
+                {
+                    _union = "";
                 }
             }
         }
@@ -203,7 +215,7 @@ namespace CyneZo
 
         public void MakeTopN(int n)
         {
-            Select = _select.Replace("SELECT ".Trim(), "SELECT " + " TOP " + n);
+            Select = "SELECT " + " TOP " + n + _select.Trim().Substring("SELECT ".Trim().Length);
         }
 
         public override string ToString()

@@ -56,9 +56,10 @@ namespace CyneZo
         /// </summary>
         public DataSet ExecuteQuery(string sql, bool logErrors = true)
         {
+            ADODB.Recordset rs = null;
             try
             {
-                ADODB.Recordset rs = Execute(sql);
+                rs = Execute(sql);
                 var table = new DataTable();
                 for (int i = 0; i < rs.Fields.Count; i++)
                 {
@@ -84,6 +85,13 @@ namespace CyneZo
                     MqEventLog.LogError("VNDataStore.ExecuteQuery, SQL: " + sql + "\n" + ex.Message);
                 }
                 return null;
+            }
+            finally
+            {
+                if (rs != null)
+                {
+                    rs.Close();
+                }
             }
         }
 
