@@ -180,7 +180,7 @@ public class WebTests : IClassFixture<WebHostFixture>
     [Fact]
     public void ViewIconGivesTheFileOrSendsToThePicture()
     {
-        Assert.Equal(File.ReadAllBytes(Path.GetFullPath(Path.Combine(TestSession.LogonInfoFile, "../../003_Controllers/src/Content/census.png"))), Bytes("/ViewIcon/GetImage?project=30&id=20"));
+        Assert.Equal(File.ReadAllBytes(Path.GetFullPath(Path.Combine(TestSession.LogonInfoFile, "../../ServiceCensusCore/Content/census.png"))), Bytes("/ViewIcon/GetImage?project=30&id=20"));
         Assert.Equal("https://pics.example.org/phone.png", Location("/ViewIcon/GetImage?project=30&id=21&View=1"));
         Assert.Equal("/connect/theme/images/images/sliconrec.png", Location("/ViewIcon/GetImage?project=30&id=22"));
     }

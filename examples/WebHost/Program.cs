@@ -7,13 +7,13 @@ using System.Web;
 using System.Web.Hosting;
 
 /// <summary>
-/// Serves the Census web app (003_Controllers/src) on 127.0.0.1 at the port of its first argument: does IIS's part and no more.
+/// Serves the Census web app (ServiceCensusCore) on 127.0.0.1 at the port of its first argument: does IIS's part and no more.
 /// </summary>
 public static class Program
 {
     public static void Main(string[] args)
     {
-        string dir = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../003_Controllers/src"));
+        string dir = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../ServiceCensusCore"));
         string self = typeof(Program).Assembly.Location;
         File.Copy(self, Path.Combine(dir, "bin", Path.GetFileName(self)), true);
         Host host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", dir);
