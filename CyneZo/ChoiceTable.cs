@@ -296,19 +296,19 @@ namespace CyneZo
             bool blnRetVal = false;
             try {
                 MqEventLog.LogInformation("ChoiceTable.AddToDB, Adding a new choice record ID:" + newChoice.ID + ", Name:" + newChoice.Name + ", to table: " + this.SourceTableName + " in db:" + ChoicesDataStore.DatabaseName, MqEventLog.EventLogLevel.Verbose);
-                DBTable dggTable = new DBTable(ChoicesDataStore, SourceTableName);
+                DBTable sourceTable = new DBTable(ChoicesDataStore, SourceTableName);
                 bool recordExistsWithThisName = false;
                 
                 if (newChoice.ID == ChoiceTable.Take_Next_ID) {
-                    if (dggTable.RecordExists(ChoiceTable.FLD_NAME, newChoice.Name)) {
+                    if (sourceTable.RecordExists(ChoiceTable.FLD_NAME, newChoice.Name)) {
                         recordExistsWithThisName = true;
                     } else {
                         recordExistsWithThisName = false;
-                        newChoice.ID = (dggTable.GetMax(ChoiceTable.FLD_ID, "") + 1);
+                        newChoice.ID = (sourceTable.GetMax(ChoiceTable.FLD_ID, "") + 1);
                     }
                 }
 
-                if (!dggTable.RecordExists(newChoice.ID, ChoiceTable.FLD_ID) && recordExistsWithThisName == false) {
+                if (!sourceTable.RecordExists(newChoice.ID, ChoiceTable.FLD_ID) && recordExistsWithThisName == false) {
                     //Need to insert the new value using SQL so we can add in SQL datetime field if the datastore is SQL
                     SQLStatementBuilder sqlInsert;
                     if(additionalInsertFields == null) {
@@ -320,13 +320,13 @@ namespace CyneZo
 
                     sqlInsert.AddInsertField(ChoiceTable.FLD_ID,newChoice.ID);
                     sqlInsert.AddInsertField(ChoiceTable.FLD_NAME,newChoice.Name);
-                    if(dggTable.FieldExists(ChoiceValue.FLD_SORT_ID)) {
+                    if(sourceTable.FieldExists(ChoiceValue.FLD_SORT_ID)) {
                         if(newChoice.SortID == 0){
-                            newChoice.SortID = (dggTable.GetMax(ChoiceValue.FLD_SORT_ID,"") + 1);
+                            newChoice.SortID = (sourceTable.GetMax(ChoiceValue.FLD_SORT_ID,"") + 1);
                         }
                         sqlInsert.AddInsertField(ChoiceValue.FLD_SORT_ID,newChoice.SortID);
                     }
-                    if(newChoice.DependentValue != 0 && dggTable.FieldExists(ChoiceValue.FLD_DEPENDENT_ID)) {
+                    if(newChoice.DependentValue != 0 && sourceTable.FieldExists(ChoiceValue.FLD_DEPENDENT_ID)) {
                         sqlInsert.AddInsertField(ChoiceValue.FLD_DEPENDENT_ID,newChoice.DependentValue);
                     }
                     

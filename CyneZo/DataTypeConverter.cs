@@ -6,50 +6,50 @@ namespace CyneZo
     {
         public static String ConvertToSQLName(DataType dataType, Int32 size)
         {
-            string vis = "";
+            string sqlName = "";
             switch (dataType)
             {
                 case DataType.SingleChoice:
-                    vis = "INT";
+                    sqlName = "INT";
                     break;
                 case DataType.Number:
                     if (size == 7)
                     {
-                        vis = "DECIMAL(14,4)";
+                        sqlName = "DECIMAL(14,4)";
                     }
                     else
                     {
-                        vis = "INT";
+                        sqlName = "INT";
                     }
                     break;
                 case DataType.Decimal:
-                    vis = "DECIMAL(14,4)";
+                    sqlName = "DECIMAL(14,4)";
                     break;
                 case DataType.Date:
                 case DataType.Time:
                 case DataType.DateTime:
-                    vis = "DATETIME";
+                    sqlName = "DATETIME";
                     break;
                 case DataType.Memo:
                 case DataType.MultiChoice:
                 case DataType.HTML:
-                    vis = "NVARCHAR(MAX)";
+                    sqlName = "NVARCHAR(MAX)";
                     break;
                 case DataType.Text:
                 case DataType.Password:
-                    vis = "NVARCHAR";
+                    sqlName = "NVARCHAR";
                     break;
                 case DataType.Currency:
-                    vis = "MONEY";
+                    sqlName = "MONEY";
                     break;
                 case DataType.Boolean:
-                    vis = "BIT";
+                    sqlName = "BIT";
                     break;
                 default:
                     break;
             }
 
-            return vis;
+            return sqlName;
         }
     }
 }

@@ -120,10 +120,10 @@ namespace ServiceCensusCore.Controllers
                         psSQL = view.Attributes.GetValue(WebViewAttributeCollection.Attribute.SrvFldSQL);
                         if (psSQL != "")
                         {
-                            WebFieldSQL jsSQL = new WebFieldSQL();
-                            jsSQL.ViewID = view.ID;
-                            jsSQL.SQL = psSQL;
-                            GlobalState.WebFieldSQLs.Add(jsSQL);
+                            WebFieldSQL webFieldSQL = new WebFieldSQL();
+                            webFieldSQL.ViewID = view.ID;
+                            webFieldSQL.SQL = psSQL;
+                            GlobalState.WebFieldSQLs.Add(webFieldSQL);
                         }
                     }
                 }
