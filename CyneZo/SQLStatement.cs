@@ -24,7 +24,7 @@ namespace CyneZo
             set
             {
                 _select = value;
-                if (_select != null && !_select.Trim().StartsWith("SELECT ".Trim(), System.StringComparison.OrdinalIgnoreCase))
+                if (_select != null && !_select.Trim().StartsWith("SELECT", System.StringComparison.OrdinalIgnoreCase))
                 {
                     _select = "SELECT " + _select;
                 }
@@ -38,7 +38,7 @@ namespace CyneZo
             set
             {
                 _from = value;
-                if (_from != null && !_from.Trim().StartsWith(" FROM ".Trim(), System.StringComparison.OrdinalIgnoreCase))
+                if (_from != null && !_from.Trim().StartsWith("FROM", System.StringComparison.OrdinalIgnoreCase))
                 {
                     _from = " FROM " + _from;
                 }
@@ -54,7 +54,7 @@ namespace CyneZo
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     _where = value;
-                    if (!_where.Trim().StartsWith(" WHERE ".Trim(), System.StringComparison.OrdinalIgnoreCase))
+                    if (!_where.Trim().StartsWith("WHERE", System.StringComparison.OrdinalIgnoreCase))
                     {
                         _where = " WHERE " + _where;
                     }
@@ -75,7 +75,7 @@ namespace CyneZo
                 _orderBy = value;
                 if (!string.IsNullOrWhiteSpace(value))
                 {
-                    if (!_orderBy.Trim().StartsWith(" ORDER BY ".Trim(), System.StringComparison.OrdinalIgnoreCase))
+                    if (!_orderBy.Trim().StartsWith("ORDER BY", System.StringComparison.OrdinalIgnoreCase))
                     {
                         _orderBy = " ORDER BY " + _orderBy;
                     }
@@ -96,7 +96,7 @@ namespace CyneZo
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     _groupBy = value;
-                    if (!_groupBy.Trim().StartsWith(" GROUP BY ".Trim(), System.StringComparison.OrdinalIgnoreCase))
+                    if (!_groupBy.Trim().StartsWith("GROUP BY", System.StringComparison.OrdinalIgnoreCase))
                     {
                         _groupBy = " GROUP BY " + _groupBy;
                     }
@@ -117,7 +117,7 @@ namespace CyneZo
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     _union = value;
-                    if (!_union.Trim().StartsWith(" UNION ".Trim(), System.StringComparison.OrdinalIgnoreCase))
+                    if (!_union.Trim().StartsWith("UNION", System.StringComparison.OrdinalIgnoreCase))
                     {
                         _union = " UNION " + _union;
                     }
@@ -215,7 +215,7 @@ namespace CyneZo
 
         public void MakeTopN(int n)
         {
-            Select = "SELECT " + " TOP " + n + _select.Trim().Substring("SELECT ".Trim().Length);
+            Select = "SELECT " + " TOP " + n + _select.Trim().Substring("SELECT".Length);
         }
 
         public override string ToString()

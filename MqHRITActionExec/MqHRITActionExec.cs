@@ -383,7 +383,7 @@ namespace MqHRITActionExec
                     execID = MqCenUtils.GetNewID(actionsDat.MQDataStore.GetConnection(ref ReturnCode), "tblActionExec", "nID");
                     MqEventLog.LogInformation("MqHRITActionExec.AddActionsToExecTable, Adding action execID=" + execID, MqEventLog.EventLogLevel.Full);
 
-                    string[] arrActionIDs = actionIDs.ToString().Split(',');
+                    string[] arrActionIDs = actionIDs.Split(',');
 
                     Recordset rs = new Recordset();
                     string sql = "SELECT * FROM tblActionExec WHERE [nActionID] IN (" + actionIDs + ")";
@@ -408,7 +408,7 @@ namespace MqHRITActionExec
                             arrData[0] = execID;
                             arrData[1] = arrActionIDs[i];
                             arrData[2] = 0;
-                            arrData[3] = Convert.ToInt32(execMode);
+                            arrData[3] = execMode;
                             arrData[4] = MqCenUtils.GetNewID(actionsDat.MQDataStore.GetConnection(ref ReturnCode), "tblActionExec", "nCompositeID", "nID=" + execID);
                             
                             MqEventLog.LogInformation("MqHRITActionExec.AddActionsToExecTable, Add action " + arrActionIDs[i] + " to the table", MqEventLog.EventLogLevel.Full);
@@ -528,33 +528,33 @@ namespace MqHRITActionExec
             }
         }
 
-        private bool StartAction(IMqCenApp cenApp, VNAction actTemp, CMqDataStore actionsDB, CMqProject project, string userName, string password, 
+        private bool StartAction(IMqCenApp cenApp, VNAction action, CMqDataStore actionsDB, CMqProject project, string userName, string password, 
             string sessionInfo, string hdProject, string cmProject, string execMode)
         {
             try
             {
                 bool actionStarted = false;
-                MqEventLog.LogInformation("In StartAction for action #" + actTemp.ID + " (Type " + actTemp.ActionTypeID + ")", MqEventLog.EventLogLevel.Debug);
+                MqEventLog.LogInformation("In StartAction for action #" + action.ID + " (Type " + action.ActionTypeID + ")", MqEventLog.EventLogLevel.Debug);
 
-                switch (actTemp.ActionTypeID)
+                switch (action.ActionTypeID)
                 {
                         // Help Desk ticket type
                     case (int)VNAction.ActionType.HD:
-					    if (actTemp.TicketID <= 0)
+					    if (action.TicketID <= 0)
 					    {
 						    //	create help desk ticket
 						    MqHDTicket HDTicket = new MqHDTicket();
-						    actionStarted = HDTicket.HandleCreateHelpDeskTicket(cenApp, actTemp, actionsDB, project, userName, 
+						    actionStarted = HDTicket.HandleCreateHelpDeskTicket(cenApp, action, actionsDB, project, userName, 
                                 password, sessionInfo, hdProject, execMode);
 					    }
 					    break;
 
                     case (int)VNAction.ActionType.CM:
-					    if (actTemp.TicketID <= 0)
+					    if (action.TicketID <= 0)
 					    {
 						    //	create change management ticket
 						    MqCMTicket CMTicket = new MqCMTicket();
-						    actionStarted = CMTicket.HandleCreateChangeMgmtTicket(cenApp, actTemp, actionsDB, project, userName, 
+						    actionStarted = CMTicket.HandleCreateChangeMgmtTicket(cenApp, action, actionsDB, project, userName, 
                                 password, sessionInfo, cmProject, execMode);
 					    }
 
@@ -563,14 +563,14 @@ namespace MqHRITActionExec
                     case (int)VNAction.ActionType.Script:
 					    {
 						    MqCommand command = new MqCommand();
-						    actionStarted = command.HandleRunCommand(cenApp, project, actTemp, actionsDB, execMode);
+						    actionStarted = command.HandleRunCommand(cenApp, project, action, actionsDB, execMode);
 					    }
 					    break;
 
                     case (int)VNAction.ActionType.Email:
 					    {
 						    MqEmail mqemail = new MqEmail();
-						    actionStarted = mqemail.HandleSendEmail(cenApp, project, actTemp, actionsDB, execMode);
+						    actionStarted = mqemail.HandleSendEmail(cenApp, project, action, actionsDB, execMode);
 					    }
 					    break;
 
@@ -578,21 +578,21 @@ namespace MqHRITActionExec
 					    {
 						    MqManual manual = new MqManual();
 						    actionStarted = manual.HandleStartManualAction
-							    (cenApp, actTemp, actionsDB, project, execMode);
+							    (cenApp, action, actionsDB, project, execMode);
 					    }
 					    break;
 
                     case (int)VNAction.ActionType.Approval:
                         {
                             MqApproval approval = new MqApproval();
-                            actionStarted = approval.HandleStartApprovalAction(cenApp, actTemp, actionsDB, project, execMode);
+                            actionStarted = approval.HandleStartApprovalAction(cenApp, action, actionsDB, project, execMode);
                         }
                         break;
 
                     case (int)VNAction.ActionType.ADChange:
                         {
                             MqActiveDirectory ADTask = new MqActiveDirectory();
-                            actionStarted = ADTask.HandleADTask(cenApp, project, actTemp, actionsDB, execMode);
+                            actionStarted = ADTask.HandleADTask(cenApp, project, action, actionsDB, execMode);
                         }
                         break;
 
@@ -909,10 +909,10 @@ namespace MqHRITActionExec
 
         private string GetJobTable(MqCensusSessionCore session)
         {
-            string execMode = new ConfigurationItemManager(session).GetSettingValue(ConfigurationItemManager.Setting.WebJobDataSource);
+            string jobDataSource = new ConfigurationItemManager(session).GetSettingValue(ConfigurationItemManager.Setting.WebJobDataSource);
 
             string table = "";
-            if (execMode == ((int)MqEnumsHRIT.WebJobDataSource.SINGLE_ROW_FOR_EMPLOYEE).ToString())
+            if (jobDataSource == ((int)MqEnumsHRIT.WebJobDataSource.SINGLE_ROW_FOR_EMPLOYEE).ToString())
             {
                 table = "tblUser";
             }

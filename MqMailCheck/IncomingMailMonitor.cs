@@ -89,9 +89,9 @@ namespace MqMailCheck
                     ChilkatNative.ChilkatMailMan2 chilkatMailManager = InitializeChilkatManager();
                     if (chilkatMailManager != null)
                     {
-                        int decrypttidy = MqCenUtils.IfNullL(session.Settings.GetSettingValue(ConfigurationItemManager.Setting.TidyMessagesBeforeParsing));
+                        int tidyMessages = MqCenUtils.IfNullL(session.Settings.GetSettingValue(ConfigurationItemManager.Setting.TidyMessagesBeforeParsing));
                         
-                        if(decrypttidy == 0 || decrypttidy ==1)
+                        if(tidyMessages == 0 || tidyMessages ==1)
                         {
                             _useTidyDLL = true;
                         }
@@ -138,7 +138,7 @@ namespace MqMailCheck
 
                 if (session is IDisposable)
                 {
-                    ((IDisposable)(object)session).Dispose();
+                    ((IDisposable)session).Dispose();
                     session = null;
                 }
             }

@@ -27,7 +27,6 @@ namespace ServiceCensusCore.Controllers
         [HttpPost]
         public async Task<ActionResult> MobileDevicesToXML(string userName)
         {
-            IList<MobileDevice> devVNs = null;
             try
             {
                 return Json(new { status = true, message = "Now you can close this window" }, JsonRequestBehavior.AllowGet);
@@ -84,8 +83,8 @@ namespace ServiceCensusCore.Controllers
             {
                 url = ExternalLogon.GetDefaultLogonURL(HttpContext.Request);
                 MqEventLog.LogInformation("Redirect to:" + url);
-                GSuiteAPI.GSuiteClient _gsuiteAPI = new GSuiteAPI.GSuiteClient();
-                ExternalLogonInfo logonInfo = _gsuiteAPI.GetLogonInfo(Request);
+                GSuiteAPI.GSuiteClient gsuiteClient = new GSuiteAPI.GSuiteClient();
+                ExternalLogonInfo logonInfo = gsuiteClient.GetLogonInfo(Request);
                 ExternalLogon loginObj = new ExternalLogon(Request);
                 string logID;
                 if (loginObj.SignIn(logonInfo, out logID))

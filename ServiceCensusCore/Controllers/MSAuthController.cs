@@ -91,8 +91,7 @@ namespace ServiceCensusCore.Controllers
 
         public string GetUser()
         {
-            string namey = Request.GetOwinContext().Authentication.User.Identity.Name;
-            return namey;
+            return Request.GetOwinContext().Authentication.User.Identity.Name;
         }
 
     }
